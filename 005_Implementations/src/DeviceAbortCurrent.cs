@@ -1,0 +1,12 @@
+namespace Implementations
+{
+    using Messaging.Messages;
+
+    /// <summary>
+    /// Abort request addressed to a named device.
+    /// </summary>
+    public class DeviceAbortCurrent : AbortCurrent
+    {
+        public string DeviceName { get; set; }
+    }
+}

@@ -1,0 +1,14 @@
+namespace Implementations.ViewModel
+{
+    using GalaSoft.MvvmLight;
+
+    /// <summary>
+    /// Resolved through ViewModelLocator.Main.
+    /// </summary>
+    public class MainViewModel : ViewModelBase
+    {
+        public MainViewModel()
+        {
+        }
+    }
+}
