@@ -1,0 +1,13 @@
+namespace Messaging
+{
+    public enum Verbosity
+    {
+        Debug,
+        Info,
+        Warning,
+        Error,
+        Fatal,
+        Low,
+        normal
+    }
+}

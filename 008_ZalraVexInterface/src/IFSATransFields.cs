@@ -1,0 +1,7 @@
+namespace ZalraVex.Interface
+{
+    public interface IFSATransFields
+    {
+        IFSATransFields SafeClone(IEasyIntegrator easyIntegrator);
+    }
+}

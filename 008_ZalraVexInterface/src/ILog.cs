@@ -1,0 +1,9 @@
+using Messaging;
+
+namespace ZalraVex.Interface
+{
+    public interface ILog
+    {
+        void log(string st, Verbosity verbosity = Verbosity.Info);
+    }
+}

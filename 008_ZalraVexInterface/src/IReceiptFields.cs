@@ -1,0 +1,10 @@
+using System.Xml;
+
+namespace ZalraVex.Interface
+{
+    public interface IReceiptFields
+    {
+        void setReceipt(XmlElement elem);
+        void getReceiptFieldsAsXml(XmlElement elem);
+    }
+}

@@ -1,0 +1,7 @@
+namespace ZalraVex.Interface
+{
+    public interface IUtilities
+    {
+        void ShowSignature(string signature);
+    }
+}

@@ -1,0 +1,7 @@
+namespace ZalraVex.Interface
+{
+    public interface IsnDevice
+    {
+        string SerialNumber { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace ZalraVex.Interface
+{
+    public class ReportsFields
+    {
+        public string ReportData { get; set; }
+    }
+}

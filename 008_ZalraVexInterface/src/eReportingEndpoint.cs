@@ -1,0 +1,11 @@
+namespace ZalraVex.Interface
+{
+    public enum eReportingEndpoint
+    {
+        production,
+        preview,
+        local,
+        dev,
+        staging
+    }
+}
