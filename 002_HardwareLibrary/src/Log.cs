@@ -14,6 +14,7 @@ using log4net.Config;
 using log4net.Core;
 using log4net.Layout;
 using log4net.Repository.Hierarchy;
+using Logging;
 using Messaging;
 using Messaging.Messages;
 

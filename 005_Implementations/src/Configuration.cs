@@ -5,7 +5,7 @@ namespace Implementations
     using System.Linq;
     using System.Web.Script.Serialization;
 
-    using ServiceLayer;
+    using static ServiceLayer;
 
     /// <summary>
     /// Location configuration with its device list, environment choice and optional custom

@@ -1,10 +1,23 @@
 namespace Implementations
 {
+    using ZalraVex.Interface;
+
     /// <summary>
     /// Dialog contents with up to four button labels. Result holds the chosen answer as a number.
     /// </summary>
-    public class FormFields
+    public class FormFields : IFormFields
     {
+        private readonly IEasyIntegrator _easyIntegrator;
+
+        public FormFields()
+        {
+        }
+
+        public FormFields(IEasyIntegrator easyIntegrator)
+        {
+            _easyIntegrator = easyIntegrator;
+        }
+
         public string Title { get; set; }
         
         public string Message { get; set; }

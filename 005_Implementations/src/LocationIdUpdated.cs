@@ -1,7 +1,7 @@
 namespace Implementations
 {
     using GalaSoft.MvvmLight.Messaging;
-    using ServiceLayer;
+    using static ServiceLayer;
 
     /// <summary>
     /// Message announcing a location change along with the environment and endpoint overrides to

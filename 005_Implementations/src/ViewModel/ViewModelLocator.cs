@@ -1,7 +1,7 @@
 namespace Implementations.ViewModel
 {
     using GalaSoft.MvvmLight.Ioc;
-    using Microsoft.Practices.ServiceLocation;
+    using CommonServiceLocator;
 
     /// <summary>
     /// This class contains static references to all the view models in the
