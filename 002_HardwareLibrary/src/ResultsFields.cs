@@ -73,19 +73,16 @@ namespace HardwareLibrary
         public bool RecoveredTransaction { get; set; }
 
         /// <summary>
-        /// A copy that may leave the machine: account numbers in its texts are masked and no text
-        /// is null. CID becomes the computer id the updater keeps for the location, when there is
+        /// A copy that may leave the machine: a full account number is masked and no text is null. CID becomes the computer id the updater keeps for the location, when there is
         /// one.
         /// </summary>
         public IResultsFields safeClone(IEasyIntegrator easyIntegrator, ref string CID)
         {
             var copy = (ResultsFields)MemberwiseClone();
-            copy.ForEachText(text =>
-            {
-                text = text ?? string.Empty;
-                StaticMethods.SmartMask(ref text);
-                return text;
-            });
+            copy.ForEachText(text => text ?? string.Empty);
+            var maskedAccount = copy.MaskedAccount;
+            StaticMethods.SmartMask(ref maskedAccount);
+            copy.MaskedAccount = maskedAccount;
 
             var locationId = string.IsNullOrWhiteSpace(LocationID) ? easyIntegrator.ConfigFields?.LocationId : LocationID;
             var computerId = string.IsNullOrWhiteSpace(locationId) ? null : easyIntegrator.GetComputerId(locationId);
