@@ -73,8 +73,8 @@ namespace HardwareLibrary
         public bool RecoveredTransaction { get; set; }
 
         /// <summary>
-        /// A copy that may leave the machine: a full account number is masked and no text is null. CID becomes the computer id the updater keeps for the location, when there is
-        /// one.
+        /// A copy that may leave the machine: a full account number is masked and no text is null.
+        /// CID becomes the computer id the updater keeps for the location, when there is one.
         /// </summary>
         public IResultsFields safeClone(IEasyIntegrator easyIntegrator, ref string CID)
         {
