@@ -1,10 +1,11 @@
 /*
- * Runs one signature request against the pad over a new TCP connection. GetSignature frames a
- * fixed command as STX, data and LRC, then writes it and resends until GetAck sees an ACK byte.
+ * Runs one command against the pad over a new TCP connection. SendCommand frames the command
+ * as STX, data and LRC, then writes it and resends until GetAck sees an ACK byte.
  * GetResponse then drains the reply and checks its LRC. It answers with ACK or NAK and waits for
- * EOT through GetEot, and ParseSignatureFromResponse takes the last FS field. Every helper catches
- * its own exceptions, logs them on MessageBus and returns an empty, false or null value. A failure
- * therefore reaches the caller as an empty signature and not as an exception.
+ * EOT through GetEot, and SendCommand returns the reply's FS fields. GetSignature sends the fixed
+ * signature command that way, and ParseSignatureFromResponse takes the last FS field. Every helper
+ * catches its own exceptions, logs them on MessageBus and returns an empty, false or null value. A
+ * failure therefore reaches the caller as an empty reply or signature and not as an exception.
  */
 using System;
 using System.Linq;
@@ -29,17 +30,32 @@ namespace ZalraVex.Mt30S
         /// <returns></returns>
         public string GetSignature(string ip, string tcpPort)
         {
+            /// Command A08 sets up the printer for printing. 
+            /// While MT30S only has the signature pad, we'll be utilizing this command to collect signature
+            /// Command data structure of A08 on MT30S is also used for firmware update and log retreival are examples of the multiversioning of the Pax TCP command architecture.
+            string[] reply = SendCommand(ip, tcpPort, "A08", "1.37", "0", string.Empty);
+
+            // The caller gets empty text both for no signature and for an error.
+            return ParseSignatureFromResponse(string.Join(((char)PaxTcpCommunicationStandards.FS).ToString(), reply));
+        }
+
+        /// <summary>
+        /// Sends one command to the PAX device and returns the data fields of its reply, the reply's
+        /// command code first; an empty array when the connection, the handshake or the reply fails.
+        /// </summary>
+        /// <param name="ip">ip of the device</param>
+        /// <param name="tcpPort">tcp port of the device</param>
+        /// <param name="fields">the command code and its arguments</param>
+        /// <returns></returns>
+        public string[] SendCommand(string ip, string tcpPort, params string[] fields)
+        {
             //Initialize values
             int retryAttempts = 0;
             // Becomes true only when a read returns exactly one ACK byte, and it decides whether
             // any response is read at all.
             bool ackTaken = false;
-            // Returned unchanged when the connection, the handshake or the parsing fails, so the
-            // caller gets empty text both for no signature and for an error.
-            string signature = string.Empty;
-            /// Command A08 sets up the printer for printing. 
-            /// While MT30S only has the signature pad, we'll be utilizing this command to collect signature
-            /// Command data structure of A08 on MT30S is also used for firmware update and log retreival are examples of the multiversioning of the Pax TCP command architecture.
+            // Returned unchanged when the connection, the handshake or the parsing fails.
+            string[] reply = new string[0];
 
             //Wrap TCP write up in a try/catch block because we utilize a non-MessageBus device
             try
@@ -49,16 +65,12 @@ namespace ZalraVex.Mt30S
                 using (NetworkStream stream = GetTcpStream(ip, tcpPort))
                 {
                     if (stream == null)
-                        return string.Empty;
+                        return reply;
 
                     // The data field holds the command code and its FS-separated arguments and
                     // ends with ETX. Because ETX is inside commandData it is covered by the LRC,
                     // which is the same layout GetResponse assumes for replies.
-                    string commandData = string.Format("A08{0}1.37{1}0{2}{3}", 
-                                                       (char)PaxTcpCommunicationStandards.FS, 
-                                                       (char)PaxTcpCommunicationStandards.FS, 
-                                                       (char)PaxTcpCommunicationStandards.FS, 
-                                                       (char)PaxTcpCommunicationStandards.ETX);
+                    string commandData = string.Join(((char)PaxTcpCommunicationStandards.FS).ToString(), fields) + (char)PaxTcpCommunicationStandards.ETX;
 
                     // Command data must be in the form of <STX><CommandData><LRC> in order to be sent to MT30S
                     byte[] command = Encoding.UTF8.GetBytes(string.Format("{0}{1}{2}", (char)PaxTcpCommunicationStandards.STX, commandData, CalculateLrc(commandData)));
@@ -80,21 +92,23 @@ namespace ZalraVex.Mt30S
                     //If ACK is not taken, it means that TCP Communication is not possible with MT30S
                     if (ackTaken)
                     {
-                        // The raw response still carries STX, ETX and the LRC, and the parser
-                        // relies on ETX to cut off the trailer.
+                        // The raw response still carries STX, ETX and the LRC: the fields lie
+                        // between STX and ETX.
                         string response = GetResponse(stream);
-                        signature = ParseSignatureFromResponse(response);
+                        int etx = response.IndexOf((char)PaxTcpCommunicationStandards.ETX);
+                        if (etx > 0)
+                            reply = response.Substring(1, etx - 1).Split((char)PaxTcpCommunicationStandards.FS);
                     }
                 }
             }
             catch (Exception e)
             {
-                // This mainly catches failed Write calls, which no helper wraps. signature is
+                // This mainly catches failed Write calls, which no helper wraps. reply is
                 // still empty here because it is assigned only after a response is parsed.
-                MessageBus.Send(new LogMessage() {Text = string.Format("Error in PaxTcpCommunication.GetSignature: {0}", e.Message)});
+                MessageBus.Send(new LogMessage() {Text = string.Format("Error in PaxTcpCommunication.SendCommand: {0}", e.Message)});
             }
 
-            return signature;
+            return reply;
         }
 
         /// <summary>
