@@ -643,26 +643,17 @@ namespace HardwareLibrary
                 width += (8 - remainder);
             int paddedSize = width/8;
             byte[] arr = new byte[paddedSize];
-            byte nb = 0;
             int weight = 1;
-            int index = 0;
-            // This pixel-0 bit is stored into arr[0] before the loop. At i = 0 the loop then
-            // stores nb at index 0 and moves index to 1, so each byte lands one slot late.
-            if (bitmap.GetPixel(0, row).R == 0)
-                nb += (byte) weight;
             for (int i = 0; i < bitmap.Width; i++)
             {
                 if (i%8 == 0)
                 {
-                    arr[index] = nb;
-                    nb = 0;
                     weight = 128;
-                    index++;
                 }
                 else
                     weight /= 2;
                 if (bitmap.GetPixel(i, row).R == 0)
-                    nb += (byte) weight;
+                    arr[i/8] += (byte) weight;
             }
             return arr;
         }
