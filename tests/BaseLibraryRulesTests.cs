@@ -149,7 +149,7 @@ namespace Tests
         }
 
         [Fact]
-        public void ResultsFields_SafeCloneMasksTextsAndTakesComputerIdOfLocation()
+        public void ResultsFields_SafeCloneMasksAccountAndTakesComputerIdOfLocation()
         {
             var location = "loc-" + Guid.NewGuid().ToString("N");
             var folder = $@"{Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData)}\GalriNex\Updater\{location}";
@@ -158,15 +158,15 @@ namespace Tests
             try
             {
                 var ei = new EasyIntegrator { ConfigFields = new ConfigFields(null) { LocationId = location } };
-                var fields = new ResultsFields(ei) { ResultMessage = "Approved 4111111111111111", Signature = "MT30:4111111111111111" };
+                var fields = new ResultsFields(ei) { MaskedAccount = "4111111111111111", UniqueTransID = "4111111111111111" };
                 var cid = "before";
                 var copy = fields.safeClone(ei, ref cid);
 
                 Assert.Equal("PC-7", cid);
-                Assert.Equal("Approved ************1111", copy.ResultMessage);
+                Assert.Equal("************1111", copy.MaskedAccount);
+                Assert.Equal("4111111111111111", copy.UniqueTransID);
                 Assert.Equal("", copy.BillingName);
-                Assert.Equal("MT30:4111111111111111", copy.Signature);
-                Assert.Equal("Approved 4111111111111111", fields.ResultMessage);
+                Assert.Equal("4111111111111111", fields.MaskedAccount);
 
                 var none = "before";
                 new ResultsFields().safeClone(new EasyIntegrator(), ref none);
