@@ -221,7 +221,7 @@ namespace HardwareLibrary
             // Called from the finally block of every background send, so saved results are retried
             // after each transaction whether or not that transaction was sent.
             var transactionLogs = Log.GetMissingTransactionLogs("MissingTransactionResult.txt");
-            if (!transactionLogs.Any()) return;
+            if (transactionLogs == null || !transactionLogs.Any()) return;
             var logLines = new List<string>();
             try
             {
