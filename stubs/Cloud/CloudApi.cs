@@ -151,7 +151,8 @@ namespace Cloud
             if (Is(method, path, "GET", "^/vts/Location/([^/]+)$", out m))
             {
                 var location = (_server.Data["VtsLocations"] as JArray ?? new JArray()).OfType<JObject>().FirstOrDefault(l => Same(l["LocationId"], Segment(m, 1)));
-                return location == null ? NotFound(path) : new Reply(200, new { Location = location });
+                // VtsClient reads an unknown id from an envelope without a Location (a 404 would throw).
+                return new Reply(200, new { Location = location });
             }
 
             return NotFound(path);
