@@ -98,9 +98,18 @@ namespace Cloud
 
             if (Is(method, path, "POST", "^/Transaction/Begin$", out m))
             {
-                return _server.RefuseTransactions
-                    ? Refused(new { })
-                    : Ok(new { TransactionId = Guid.NewGuid(), ExternalTransactionId = NewReference(), InitialDate = DateTime.UtcNow });
+                if (_server.RefuseTransactions)
+                {
+                    return Refused(new { });
+                }
+
+                var begun = new JObject { { "TransactionId", Guid.NewGuid() }, { "ExternalTransactionId", NewReference() }, { "InitialDate", DateTime.UtcNow } };
+                lock (_server.Begun)
+                {
+                    _server.Begun.Add(begun);
+                }
+
+                return Ok(begun);
             }
 
             if (Is(method, path, "POST", "^/TransactionResult$", out m))

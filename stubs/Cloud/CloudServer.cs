@@ -29,6 +29,9 @@ namespace Cloud
         /// <summary>Every transaction result recorded: {Id, Port, CreatedOn, Result (as posted)}.</summary>
         public List<JObject> Results { get; } = new List<JObject>();
 
+        /// <summary>The ids handed out by /Transaction/Begin: {TransactionId, ExternalTransactionId, InitialDate}.</summary>
+        public List<JObject> Begun { get; } = new List<JObject>();
+
         public List<JObject> ClosedBatches { get; } = new List<JObject>();
 
         public List<string> Heartbeats { get; } = new List<string>();
