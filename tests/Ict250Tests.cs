@@ -142,21 +142,7 @@ namespace Tests
                 // cents .09: the terminal waits for the card until a cancel reaches it
                 Ict250 device = NewDevice(port, "CreditSale", 20.09m, out _);
                 IngenicoPaymentResponse response = null;
-                var sale = new Thread(() => response = Run(device));
-                sale.Start();
-                for (int i = 0; i < 100 && !sale.Join(100); i++)
-                {
-                    if (abort)
-                    {
-                        MessageBus.Send(new DeviceAbortCurrent { DeviceName = device.DeviceName });
-                    }
-                    else
-                    {
-                        MessageBus.Send(new DeviceSoftwareCancel { DeviceFriendlyName = device.DeviceName });
-                    }
-                }
-
-                Assert.True(sale.Join(0));
+                Assert.True(Mp200Tests.CancelUntilDone(() => response = Run(device), device.DeviceName, abort));
                 Assert.Equal("CN", response.ResponseCode);
                 Assert.Equal("CANCELLED", response.ResponseMessage);
             }

@@ -133,30 +133,7 @@ namespace ZalraVex.Ict250
                 return;
             }
 
-            string[] reply;
-            MessageBus.Receive<DeviceSoftwareCancel>(this, message =>
-            {
-                if (message.DeviceFriendlyName == DeviceName)
-                {
-                    Cancel();
-                }
-            });
-            MessageBus.Receive<DeviceAbortCurrent>(this, message =>
-            {
-                if (message.DeviceName == DeviceName)
-                {
-                    Cancel();
-                }
-            });
-            try
-            {
-                reply = _terminal.Send(PaymentReplySeconds, request);
-            }
-            finally
-            {
-                MessageBus.UnRegister<DeviceSoftwareCancel>(this);
-                MessageBus.UnRegister<DeviceAbortCurrent>(this);
-            }
+            string[] reply = DeviceCancel.While(this, Cancel, () => _terminal.Send(PaymentReplySeconds, request));
 
             if (reply == null)
             {
