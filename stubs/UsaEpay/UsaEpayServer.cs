@@ -8,13 +8,13 @@
  *   POST   paymentengine/payrequests           {devicekey, command sale|refund, amount,
  *                                               amount_detail.tip, orderid} -> {key, status}
  *   GET    paymentengine/payrequests/{key}     -> {key, status, transaction, complete_date}
- *   DELETE paymentengine/payrequests/{key}     -> cancels a pending request
- * Rules: an amount whose cents are 13 is declined; cents 99 stays "processing payment" for
- * PendingSeconds (a DELETE in that time ends it "canceled", else it ends "timeout"); otherwise
- * approved for the amount. Each completed request gets the next reference number; approved ones
- * join the open batch. The card is the stand-in's own test Visa. Known keys come from the cloud
- * stand-in's data file (Locations[].UsaEpayCredentials and the devices' DeviceKey), or from
- * DefaultData without one.
+ *   DELETE paymentengine/payrequests/{key}     -> cancels an unfinished request
+ * Rules: a DELETE ends an unfinished request "canceled"; otherwise an amount whose cents are 13
+ * is declined; cents 99 stays "processing payment" for PendingSeconds, then ends "timeout"; any
+ * other is approved for the amount. Each transaction gets the next reference number; approved
+ * ones join the open batch (sequence 1). The card is the stand-in's own test Visa. Known keys
+ * come from the cloud stand-in's data file (Locations[].UsaEpayCredentials and the devices'
+ * DeviceKey), or from DefaultData without one.
  */
 using System;
 using System.Collections.Generic;
@@ -137,16 +137,23 @@ namespace UsaEpay
                     reply = Error("Unknown route " + method + " " + path);
                 }
             }
-            catch (JsonException e)
+            catch (Exception e)
             {
-                status = 400;
+                status = e is JsonException ? 400 : 500;
                 reply = Error(e.Message);
             }
             byte[] bytes = Encoding.UTF8.GetBytes(reply.ToString(Formatting.None));
-            context.Response.StatusCode = status;
-            context.Response.ContentType = "application/json";
-            context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-            context.Response.Close();
+            try
+            {
+                context.Response.StatusCode = status;
+                context.Response.ContentType = "application/json";
+                context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                context.Response.Close();
+            }
+            catch (Exception)
+            {
+                // the caller went away: a thread-pool exception would end the whole process
+            }
         }
 
         private bool Authorized(string header)
@@ -155,7 +162,15 @@ namespace UsaEpay
             {
                 return false;
             }
-            string[] parts = Encoding.UTF8.GetString(Convert.FromBase64String(header.Substring(6))).Split(':', '/');
+            string[] parts;
+            try
+            {
+                parts = Encoding.UTF8.GetString(Convert.FromBase64String(header.Substring(6))).Split(':', '/');
+            }
+            catch (FormatException)
+            {
+                return false;
+            }
             string pin;
             if (parts.Length != 4 || parts[1] != "s2" || !_pins.TryGetValue(parts[0], out pin))
             {
@@ -207,7 +222,7 @@ namespace UsaEpay
         }
 
         /// <summary>
-        /// The request as it stands now (completing it when its time has come), or canceled on a DELETE while pending.
+        /// The request as it stands now (completing it when its time has come), or canceled on a DELETE.
         /// </summary>
         private JObject Follow(string key, bool cancel)
         {
@@ -220,12 +235,11 @@ namespace UsaEpay
                 }
                 if (request["complete_date"] == null)
                 {
-                    bool waiting = DateTime.UtcNow < _pendingUntil[key];
-                    if (cancel && waiting)
+                    if (cancel)
                     {
                         Complete(request, "canceled", null);
                     }
-                    else if (waiting)
+                    else if (DateTime.UtcNow < _pendingUntil[key])
                     {
                         request["status"] = "processing payment";
                     }
