@@ -7,7 +7,6 @@ using System.Management;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Configuration;
 using System.Net;
 using System.Web;
 using System.Web.Script.Serialization;
@@ -37,7 +36,7 @@ namespace DeviceManager
         private IHubProxy _hub;
         private string _url;
         private bool _autoRetry;
-        private string _lastHeartbeatLogPath = @"C:/ProgramData/GalriNex/Log/CloudHardwareService/LastHeartBeat.txt";
+        private string _lastHeartbeatLogPath = $@"{SignalRLogDirectory}\LastHeartBeat.txt"; // was C:/ProgramData/...: the same folder on Windows
 
         private EasyIntegrator _ei;
 
@@ -679,7 +678,8 @@ namespace DeviceManager
                 Action = "Echo",
                 Message = "Controller Connection Test"
             };
-            _hub.Invoke("send", Configuration.ControllerName, LocationId, JsonConvert.SerializeObject(request));
+            try { _hub.Invoke("send", Configuration.ControllerName, LocationId, JsonConvert.SerializeObject(request)); }
+            catch (Exception) { } // mended: with the hub down (or no configuration) this threw and the Connect() below never came
             for (int i = 0; i <= 10 && !_controllerConnectionTestReceived; i++)
             {
                 Thread.Sleep(1000);
@@ -718,7 +718,7 @@ namespace DeviceManager
             if (!_cloudEnvironment.HasValue && !_isTestMode)
             {
                 //By default use production unless test mode
-                _cloudEnvironment = ServiceLayer.Environments.Prod;
+                _cloudEnvironment = ServiceLayer.Environments.Production;
             }
             else if (!_cloudEnvironment.HasValue && _isTestMode)
             {
@@ -773,7 +773,7 @@ namespace DeviceManager
                     case ServiceLayer.Environments.Dev:
                         _url = CloudDev;
                         break;
-                    case ServiceLayer.Environments.Local:
+                    case ServiceLayer.Environments.Localhost:
                         _url = CloudLocalhost;
                         break;
                     case ServiceLayer.Environments.Sandbox:
@@ -785,7 +785,7 @@ namespace DeviceManager
                     case ServiceLayer.Environments.Preview:
                         _url = CloudPreview;
                         break;
-                    case ServiceLayer.Environments.Prod2:
+                    case ServiceLayer.Environments.Production2:
                         _url = CloudProd2;
                         break;
                     case ServiceLayer.Environments.StressTest:
@@ -895,10 +895,13 @@ namespace DeviceManager
                 _connection.Reconnecting -= ConnectionReconnecting;
                 _connection.Reconnected -= ConnectionReconnected;
                 _connection.Stop(new TimeSpan(0, 0, 0, 3)); // 3 second timeout before disposal.
+                _connection.TraceLevel = TraceLevels.None; // mended: the next connection's log could not open the file this one held
+                _connection.TraceWriter.Close();
                 _connection = null;
             }
 
             _connection = new HubConnection(_url);
+            EnableConnectionLogging(); // was never called
             _connection.Headers.Add("UserName", Configuration.Id.ToString());
             _connection.StateChanged += StateChanged;
             _connection.Closed += ConnectionClosed;
@@ -922,12 +925,12 @@ namespace DeviceManager
 
         private void EnableConnectionLogging()
         {
-            _logMonitorTimer = new Timer(ManageConnectionLogs, null, 0, 60000);
             FileStream fileStream = new FileStream(SignalRLogPath, FileMode.OpenOrCreate);
             fileStream.Position = fileStream.Length;
             StreamWriter streamWriter = new StreamWriter(fileStream) { AutoFlush = true }; ;
             _connection.TraceLevel = TraceLevels.All;
             _connection.TraceWriter = streamWriter;
+            _logMonitorTimer = new Timer(ManageConnectionLogs, null, 0, 60000); // moved here: its first check ran before the log file existed
         }
 
         private void ManageConnectionLogs(object state)
@@ -1596,8 +1599,10 @@ namespace DeviceManager
 
         private string GetOSName()
         {
+            try { // WMI throws NotImplementedException under Mono
             return (from x in new ManagementObjectSearcher("SELECT Caption FROM Win32_OperatingSystem").Get().Cast<ManagementObject>()
                     select x.GetPropertyValue("Caption")).FirstOrDefault()?.ToString() ?? "Unknown";
+            } catch (NotImplementedException) { return Environment.OSVersion.ToString(); }
         }
 
         private void LogDeviceTransactionData(Transaction transaction)
@@ -1647,6 +1652,7 @@ namespace DeviceManager
             int random = new Random(Convert.ToInt32(DateTime.Now.TimeOfDay.Milliseconds)).Next(MinSeconds, MaxSeconds) * 1000;
             Log.Log($"Connection failed, waiting {random/1000} seconds before trying again");
             Thread.Sleep(random);
+            if (_connection.State == ConnectionState.Disconnected) // mended: a Start (or Connect) since the sleep began made a second live connection
             await Start();
         }
 
