@@ -685,7 +685,7 @@ namespace DeviceManager
                 Thread.Sleep(1000);
             }
 
-            if (!_controllerConnectionTestReceived)
+            if (!_controllerConnectionTestReceived && (!_autoRetry || _connection.State == ConnectionState.Connected)) // mended: not while Reconnect() retries (two connections raced)
             {
                 await Connect();
             }
@@ -1652,7 +1652,6 @@ namespace DeviceManager
             int random = new Random(Convert.ToInt32(DateTime.Now.TimeOfDay.Milliseconds)).Next(MinSeconds, MaxSeconds) * 1000;
             Log.Log($"Connection failed, waiting {random/1000} seconds before trying again");
             Thread.Sleep(random);
-            if (_connection.State == ConnectionState.Disconnected) // mended: a Start (or Connect) since the sleep began made a second live connection
             await Start();
         }
 
