@@ -248,6 +248,19 @@ namespace Tests
         }
 
         [Fact]
+        public void Transaction_RepeatedWithThePosIds_IsTheTerminalsDuplicate_AndSucceeds()
+        {
+            Start();
+            var request = Tx("CreditSale", 4, "S80");
+            request["TransactionId"] = Guid.NewGuid();
+            request["UniqueTransId"] = "POS" + _tag;
+            Assert.Equal("True True APPROVED", Says(Ask(request)));
+            Assert.Equal("True True APPROVED", Says(Ask(request)));
+            lock (_cloud.Server.Results)
+                Assert.Equal(new[] { false, true }, _cloud.Server.Results.Where(r => (string)r["Id"] == "POS" + _tag).Select(r => (bool)r["Result"]["DuplicateTransaction"]));
+        }
+
+        [Fact]
         public void RequestSignature_OnTheEmulatorTheMt30sAndTheS80_SendsTheSignature()
         {
             Start();
@@ -344,6 +357,23 @@ namespace Tests
 
             Assert.Equal(closes, response != null);
             Assert.Equal(closes ? "AutoCloseBatch OK" : "", $"{response?.TransFields.TransType} {response?.ResultTxt}".Trim());
+        }
+
+        [Theory]
+        [InlineData(null, null)]
+        [InlineData("{\"IsTestMode\":true}", null)]
+        [InlineData("{\"LocationId\":\"LOC-9\",\"IsTestMode\":true,\"CloudEnvironment\":10,\"CustomCloudEndpoint\":\"http://localhost:1/\",\"CustomTSLEndpoint\":\"http://localhost:2/\"}",
+            "LocationId : LOC-9, TestMode : True, NewLid: False, CloudEnvironment : Custom, CustomCloudEndpoint : http://localhost:1/, CustomTSLEndpoint : http://localhost:2/, CustomVTSEndpoint : ")]
+        public void TryGetLocationId_AnnouncesTheSavedLocation_OnlyWhenTheFileNamesOne(string saved, string announced)
+        {
+            if (saved == null) File.Delete(ConfigFile);
+            else File.WriteAllText(ConfigFile, saved);
+            LocationIdUpdated heard = null;
+            var recipient = new object();
+            MessageBus.Receive<LocationIdUpdated>(recipient, m => heard = m);
+            ConfigurationManager.Manager.TryGetLocationId();
+            MessageBus.UnRegister<LocationIdUpdated>(recipient);
+            Assert.Equal(announced, heard?.ToString());
         }
 
         [Theory]
