@@ -297,25 +297,7 @@ namespace ZalraVex.S80
         private T Working<T>(Func<T> request)
         {
             _cancelled = false;
-            MessageBus.Receive<DeviceSoftwareCancel>(this, msg =>
-            {
-                if (msg.DeviceFriendlyName == DeviceName)
-                    Cancel();
-            });
-            MessageBus.Receive<DeviceAbortCurrent>(this, msg =>
-            {
-                if (msg.DeviceName == DeviceName)
-                    Cancel();
-            });
-            try
-            {
-                return request();
-            }
-            finally
-            {
-                MessageBus.UnRegister<DeviceSoftwareCancel>(this);
-                MessageBus.UnRegister<DeviceAbortCurrent>(this);
-            }
+            return DeviceCancel.While(this, Cancel, request);
         }
 
         private void Cancel()
