@@ -36,7 +36,7 @@ namespace DeviceManager
         private IHubProxy _hub;
         private string _url;
         private bool _autoRetry;
-        private string _lastHeartbeatLogPath = $@"{SignalRLogDirectory}\LastHeartBeat.txt"; // was C:/ProgramData/...: the same folder on Windows
+        private string _lastHeartbeatLogPath = $@"{SignalRLogDirectory}\LastHeartBeat.txt";
 
         private EasyIntegrator _ei;
 
@@ -678,14 +678,25 @@ namespace DeviceManager
                 Action = "Echo",
                 Message = "Controller Connection Test"
             };
-            try { _hub.Invoke("send", Configuration.ControllerName, LocationId, JsonConvert.SerializeObject(request)); }
-            catch (Exception) { } // mended: with the hub down (or no configuration) this threw and the Connect() below never came
+            try
+            {
+                _hub.Invoke("send", Configuration.ControllerName, LocationId, JsonConvert.SerializeObject(request));
+            }
+            catch (InvalidOperationException)
+            {
+                // The hub is down: no echo comes, and the Connect() below reconnects.
+            }
+            catch (NullReferenceException)
+            {
+                // No configuration: the Connect() below asks the cloud for it again.
+            }
             for (int i = 0; i <= 10 && !_controllerConnectionTestReceived; i++)
             {
                 Thread.Sleep(1000);
             }
 
-            if (!_controllerConnectionTestReceived && (!_autoRetry || _connection.State == ConnectionState.Connected)) // mended: not while Reconnect() retries (two connections raced)
+            // While Reconnect() retries, it makes the next connection.
+            if (!_controllerConnectionTestReceived && (!_autoRetry || _connection.State == ConnectionState.Connected))
             {
                 await Connect();
             }
@@ -895,13 +906,13 @@ namespace DeviceManager
                 _connection.Reconnecting -= ConnectionReconnecting;
                 _connection.Reconnected -= ConnectionReconnected;
                 _connection.Stop(new TimeSpan(0, 0, 0, 3)); // 3 second timeout before disposal.
-                _connection.TraceLevel = TraceLevels.None; // mended: the next connection's log could not open the file this one held
+                _connection.TraceLevel = TraceLevels.None; // Frees the log file for the next connection.
                 _connection.TraceWriter.Close();
                 _connection = null;
             }
 
             _connection = new HubConnection(_url);
-            EnableConnectionLogging(); // was never called
+            EnableConnectionLogging();
             _connection.Headers.Add("UserName", Configuration.Id.ToString());
             _connection.StateChanged += StateChanged;
             _connection.Closed += ConnectionClosed;
@@ -930,7 +941,7 @@ namespace DeviceManager
             StreamWriter streamWriter = new StreamWriter(fileStream) { AutoFlush = true }; ;
             _connection.TraceLevel = TraceLevels.All;
             _connection.TraceWriter = streamWriter;
-            _logMonitorTimer = new Timer(ManageConnectionLogs, null, 0, 60000); // moved here: its first check ran before the log file existed
+            _logMonitorTimer = new Timer(ManageConnectionLogs, null, 0, 60000);
         }
 
         private void ManageConnectionLogs(object state)
@@ -1599,10 +1610,16 @@ namespace DeviceManager
 
         private string GetOSName()
         {
-            try { // WMI throws NotImplementedException under Mono
-            return (from x in new ManagementObjectSearcher("SELECT Caption FROM Win32_OperatingSystem").Get().Cast<ManagementObject>()
-                    select x.GetPropertyValue("Caption")).FirstOrDefault()?.ToString() ?? "Unknown";
-            } catch (NotImplementedException) { return Environment.OSVersion.ToString(); }
+            try
+            {
+                return (from x in new ManagementObjectSearcher("SELECT Caption FROM Win32_OperatingSystem").Get().Cast<ManagementObject>()
+                        select x.GetPropertyValue("Caption")).FirstOrDefault()?.ToString() ?? "Unknown";
+            }
+            catch (NotImplementedException)
+            {
+                // WMI is Windows-only.
+                return Environment.OSVersion.ToString();
+            }
         }
 
         private void LogDeviceTransactionData(Transaction transaction)
