@@ -21,7 +21,7 @@ namespace ZalraVex.Mt30S
         private readonly Device _device;
         private readonly string _from;
         private readonly EasyIntegrator _ei;
-        private readonly PadCommunication _communication = new PadCommunication();
+        private readonly CancellablePaxTcpCommunication _communication = new CancellablePaxTcpCommunication();
 
         public Mt30S(Device device, string from, EasyIntegrator ei)
         {
@@ -137,24 +137,6 @@ namespace ZalraVex.Mt30S
         {
             _ei.ResultsFields.ResultMessage = string.Format("The {0} signature pad cannot {1}.", Resource.DeviceName, what);
             return false;
-        }
-
-        /// <summary>
-        /// Keeps the stream of the request in progress so that a cancel can close it.
-        /// </summary>
-        private class PadCommunication : PaxTcpCommunication
-        {
-            private NetworkStream _stream;
-
-            protected override NetworkStream GetTcpStream(string ip, string tcpPort)
-            {
-                return _stream = base.GetTcpStream(ip, tcpPort);
-            }
-
-            public void Cancel()
-            {
-                _stream?.Close();
-            }
         }
     }
 }

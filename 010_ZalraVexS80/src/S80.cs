@@ -20,7 +20,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net.Sockets;
 using System.Text;
 using HardwareLibrary;
 using Implementations;
@@ -39,7 +38,7 @@ namespace ZalraVex.S80
         private readonly Device _device;
         private readonly string _from;
         private readonly EasyIntegrator _ei;
-        private readonly TerminalCommunication _communication = new TerminalCommunication();
+        private readonly CancellablePaxTcpCommunication _communication = new CancellablePaxTcpCommunication();
         private volatile bool _cancelled;
         private string _serialNumber;
 
@@ -358,24 +357,6 @@ namespace ZalraVex.S80
             refNum = parts[0].Substring("PAX_".Length);
             if (parts.Length > 1 && parts[1].StartsWith("TA_"))
                 token = parts[1].Substring("TA_".Length);
-        }
-
-        /// <summary>
-        /// Keeps the stream of the request in progress so that a cancel can close it.
-        /// </summary>
-        private class TerminalCommunication : PaxTcpCommunication
-        {
-            private NetworkStream _stream;
-
-            protected override NetworkStream GetTcpStream(string ip, string tcpPort)
-            {
-                return _stream = base.GetTcpStream(ip, tcpPort);
-            }
-
-            public void Cancel()
-            {
-                _stream?.Close();
-            }
         }
     }
 }
