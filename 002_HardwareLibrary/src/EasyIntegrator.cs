@@ -64,14 +64,9 @@ namespace HardwareLibrary
                 return ConfigFields.LocationId;
             }
 
-            var locationId = Directory.Exists(UpdaterDirectory)
+            return Directory.Exists(UpdaterDirectory)
                 ? Directory.GetDirectories(UpdaterDirectory).Where(d => File.Exists($@"{d}\Computer.txt")).Select(Path.GetFileName).FirstOrDefault()
                 : null;
-            if (locationId == null && logMissing)
-            {
-                Log.log("No location id found.");
-            }
-            return locationId;
         }
 
         /// <summary>

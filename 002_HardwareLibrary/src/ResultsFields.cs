@@ -5,14 +5,11 @@ using ZalraVex.Interface;
 namespace HardwareLibrary
 {
     /// <summary>
-    /// What a device answered. The integrator is kept private: TSLClass and the hub messages send
-    /// every public member.
+    /// What a device answered.
     /// </summary>
     public class ResultsFields : IResultsFields
     {
         private const int MaxFieldLength = 255;
-
-        private readonly IEasyIntegrator _easyIntegrator;
 
         public ResultsFields()
         {
@@ -20,7 +17,6 @@ namespace HardwareLibrary
 
         public ResultsFields(IEasyIntegrator easyIntegrator)
         {
-            _easyIntegrator = easyIntegrator;
         }
 
         public bool ResultStatus { get; set; }

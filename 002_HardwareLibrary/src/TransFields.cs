@@ -3,15 +3,12 @@ using ZalraVex.Interface;
 namespace HardwareLibrary
 {
     /// <summary>
-    /// What a request asks for. The integrator is kept private: TSLClass sends every public member.
+    /// What a request asks for.
     /// </summary>
     public class TransFields : ITransFields
     {
-        private readonly IEasyIntegrator _easyIntegrator;
-
         public TransFields(IEasyIntegrator easyIntegrator)
         {
-            _easyIntegrator = easyIntegrator;
         }
 
         public string TransType { get; set; }

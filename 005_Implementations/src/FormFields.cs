@@ -7,15 +7,12 @@ namespace Implementations
     /// </summary>
     public class FormFields : IFormFields
     {
-        private readonly IEasyIntegrator _easyIntegrator;
-
         public FormFields()
         {
         }
 
         public FormFields(IEasyIntegrator easyIntegrator)
         {
-            _easyIntegrator = easyIntegrator;
         }
 
         public string Title { get; set; }

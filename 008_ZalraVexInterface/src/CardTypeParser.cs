@@ -25,22 +25,20 @@ namespace ZalraVex.Interface
 
         /// <summary>
         /// An Ingenico terminal names the brand by its issuer code (VISA, MC, AMEX, DISC, DINERS,
-        /// JCB); abbreviated gives the short code, otherwise the brand's name.
+        /// JCB); the result is its short code.
         /// </summary>
         public static string GetCardType(string issuerCode, bool abbreviated)
         {
-            string code, name;
             switch (issuerCode?.Trim().ToUpperInvariant())
             {
-                case "VISA": code = "VS"; name = "Visa"; break;
-                case "MC": code = "MC"; name = "MasterCard"; break;
-                case "AMEX": code = "AX"; name = "American Express"; break;
-                case "DISC": code = "DS"; name = "Discover"; break;
-                case "DINERS": code = "DC"; name = "Diners Club"; break;
-                case "JCB": code = "JC"; name = "JCB"; break;
+                case "VISA": return "VS";
+                case "MC": return "MC";
+                case "AMEX": return "AX";
+                case "DISC": return "DS";
+                case "DINERS": return "DC";
+                case "JCB": return "JC";
                 default: return issuerCode ?? string.Empty;
             }
-            return abbreviated ? code : name;
         }
     }
 }

@@ -1,16 +1,12 @@
 namespace ZalraVex.Interface
 {
     /// <summary>
-    /// Where a request reports to and as whom. The integrator is kept private: TSLClass sends
-    /// every public member.
+    /// Where a request reports to and as whom.
     /// </summary>
     public class CommunicationFields
     {
-        private readonly IEasyIntegrator _easyIntegrator;
-
         public CommunicationFields(IEasyIntegrator easyIntegrator)
         {
-            _easyIntegrator = easyIntegrator;
         }
 
         public eReportingEndpoint ReportingEndpoint { get; set; }

@@ -5,11 +5,8 @@ namespace ZalraVex.Interface
     /// </summary>
     public class ConfigFields
     {
-        private readonly IEasyIntegrator _easyIntegrator;
-
         public ConfigFields(IEasyIntegrator easyIntegrator)
         {
-            _easyIntegrator = easyIntegrator;
         }
 
         public string LocationId { get; set; }

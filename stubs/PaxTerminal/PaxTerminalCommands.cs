@@ -35,6 +35,8 @@ namespace PaxTerminal
 {
     public class PaxTerminalCommands
     {
+        public const int HoldSeconds = 30;
+
         private const string Version = "1.37";
         private const string Ok = "000000";
         private const string TimeFormat = "yyyyMMddHHmmss";
@@ -54,8 +56,6 @@ namespace PaxTerminal
         }
 
         public bool NoSignature { get; set; }
-
-        public int HoldSeconds { get; set; } = 30;
 
         private DateTime Now => DateTime.Now + _clockOffset;
 

@@ -46,13 +46,6 @@ namespace PaxTerminal
         /// <summary>How many of the next replies go out with a wrong LRC.</summary>
         public int BadLrcReplies { get; set; }
 
-        /// <summary>How long a transaction whose amount ends in .99 is held before it is answered.</summary>
-        public int HoldSeconds
-        {
-            get { return _terminal.HoldSeconds; }
-            set { _terminal.HoldSeconds = value; }
-        }
-
         public void Start()
         {
             _listener = new TcpListener(IPAddress.Loopback, _port);

@@ -14,7 +14,7 @@
  * other is approved for the amount. Each transaction gets the next reference number; approved
  * ones join the open batch (sequence 1). The card is the stand-in's own test Visa. Known keys
  * come from the cloud stand-in's data file (Locations[].UsaEpayCredentials and the devices'
- * DeviceKey), or from DefaultData without one.
+ * DeviceKey).
  */
 using System;
 using System.Collections.Generic;
@@ -34,7 +34,6 @@ namespace UsaEpay
     {
         public const int PendingSeconds = 30;
 
-        private const string DefaultData = "{ Locations: [ { Configuration: { Devices: [ { DeviceKey: 'sa_MP200TESTDEVICEKEY01' } ] }, UsaEpayCredentials: [ { SourceKey: 'TESTSOURCEKEY0001', Pin: '1234' } ] } ] }";
         private const string CardNumber = "4000xxxxxxxx0002";
 
         private readonly int _port;
@@ -48,10 +47,10 @@ namespace UsaEpay
         private int _lastRefNum = 3100000;
         private int _batchCount;
 
-        public UsaEpayServer(int port, string dataFile = null)
+        public UsaEpayServer(int port, string dataFile)
         {
             _port = port;
-            JObject data = JObject.Parse(dataFile == null ? DefaultData : File.ReadAllText(dataFile));
+            JObject data = JObject.Parse(File.ReadAllText(dataFile));
             foreach (JToken location in data["Locations"] ?? new JArray())
             {
                 foreach (JToken credentials in location["UsaEpayCredentials"] ?? new JArray())
