@@ -84,6 +84,7 @@ namespace DeviceManager
             catch (Exception ex)
             {
                 MessageBus.Send(new LogMessage { Text = $"Auto close batch: {ex}" });
+                return false;
             }
 
             return true;

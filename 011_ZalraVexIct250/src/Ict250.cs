@@ -74,10 +74,11 @@ namespace ZalraVex.Ict250
         }
 
         /// <summary>
-        /// Each request opens its own connection, so there is nothing to bring online.
+        /// Each request opens its own connection: online, the terminal is the integrator's device.
         /// </summary>
         public void Online()
         {
+            _ei.TheDevice = this;
         }
 
         public void RequestSignature()

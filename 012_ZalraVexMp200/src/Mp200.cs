@@ -88,10 +88,11 @@ namespace ZalraVex.Mp200
         }
 
         /// <summary>
-        /// The engine keeps the device's connection: there is nothing to bring online.
+        /// The engine keeps the device's connection: online, the MP200 is the integrator's device.
         /// </summary>
         public void Online()
         {
+            _ei.TheDevice = this;
         }
 
         public void RequestSignature()
