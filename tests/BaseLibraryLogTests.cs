@@ -111,7 +111,7 @@ namespace Tests
         [InlineData("Cip7Ei.log.1", 30, true)]
         public void CleanLogs_DeletesDatedLogsPastTheirAgeAndKeepsNewerOnes(string suffix, int daysOld, bool kept)
         {
-            Assert.NotNull(SharedLog); // makes the log folder
+            Directory.CreateDirectory(EiServerDir);
             var file = Path.Combine(EiServerDir, DateTime.Now.Date.AddDays(-daysOld).ToString("yyyy-M-dd") + suffix);
             File.WriteAllText(file, "old log");
             try

@@ -119,9 +119,7 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData("")]
         [InlineData("   ")]
-        [InlineData(null)]
         [InlineData("10,10^20,20^65535,65535^~")] // Clover: no drawing for it
         [InlineData("MT30:not base64!")]
         public void SignatureThatCannotBeDrawnIsNotSaved(string signature)

@@ -2,13 +2,12 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
-using System.Threading;
 using Cloud;
 using HardwareLibrary;
 using Implementations;
 using ZalraVex.Interface;
 using Xunit;
+using static Tests.Helpers;
 
 namespace Tests
 {
@@ -22,7 +21,7 @@ namespace Tests
 
         public CloudFixture()
         {
-            var port = CloudClientTests.FreePort();
+            var port = FreePort();
             CloudUrl = $"http://localhost:{port}";
             Server = new CloudServer().Start(port, 8811, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data.json"));
         }
@@ -56,26 +55,11 @@ namespace Tests
             ServiceLayer.CustomCloudEnvironment = ServiceLayer.CustomTSLEnvironment = null;
         }
 
-        public static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
         static void PointAt(string cloudUrl)
         {
             ServiceLayer.CloudEnvironment = ServiceLayer.Environments.Custom;
             ServiceLayer.CustomCloudEnvironment = cloudUrl;
             ServiceLayer.CustomTSLEnvironment = "http://localhost:8811";
-        }
-
-        static bool Until(Func<bool> done)
-        {
-            for (var i = 0; i < 100 && !done(); i++) Thread.Sleep(100);
-            return done();
         }
 
         static string Tag() => Guid.NewGuid().ToString("N").Substring(0, 12);
@@ -140,7 +124,7 @@ namespace Tests
             Assert.Contains(localId, File.ReadAllText(file));
             PointAt(_cloudUrl);
             LogResult(NewEi(Tag()));
-            Assert.True(Until(() => !File.Exists(file) && Holds(localId)));
+            Assert.True(Until(() => !File.Exists(file) && Holds(localId), 10));
         }
 
         [Fact]
@@ -180,10 +164,10 @@ namespace Tests
             var ei = NewEi(tag);
             var tsl = new TSLClass(ei);
             tsl.BeginTransaction();
-            Assert.True(Until(() => tsl.ExternalTransactionId != null));
+            Assert.True(Until(() => tsl.ExternalTransactionId != null, 10));
             lock (_server.Begun) Assert.Contains(_server.Begun, b => (string)b["ExternalTransactionId"] == tsl.ExternalTransactionId && (Guid)b["TransactionId"] == tsl.TransactionId);
             tsl.SendData();
-            Assert.True(Until(() => Holds("PROC-" + tag)));
+            Assert.True(Until(() => Holds("PROC-" + tag), 10));
             var token = tsl.GetTransactionToken(ei, tsl.ExternalTransactionId);
             var details = tsl.GetTransaction(tsl.ExternalTransactionId);
             Assert.Equal(new[] { "PROC-" + tag, "1230", "PROC-" + tag }, new[] { token.UniqueTransRef, token.AccountExpiryDate, details.UniqueTransId });
@@ -204,16 +188,16 @@ namespace Tests
             var file = MissingFile(Path.Combine(new DirectoryInfo(Log.GetLogPath()).Parent.FullName, "Log", "EIServer"));
             _server.RefuseTransactions = true;
             tsl.BeginTransaction();
-            Assert.True(Until(() => tsl.ExternalTransactionId != null));
+            Assert.True(Until(() => tsl.ExternalTransactionId != null, 10));
             lock (_server.Begun) Assert.DoesNotContain(_server.Begun, b => (string)b["ExternalTransactionId"] == tsl.ExternalTransactionId);
             if (recovered) tsl.SendRecoveredTransaction();
             else tsl.SendData();
-            Assert.True(Until(() => File.Exists(file) && File.ReadAllText(file).Contains("PROC-" + tag)));
+            Assert.True(Until(() => File.Exists(file) && File.ReadAllText(file).Contains("PROC-" + tag), 10));
             Assert.False(Holds("PROC-" + tag));
             _server.RefuseTransactions = false;
             ei.ResultsFields.UniqueTransID = "NEXT-" + tag;
             tsl.SendData();
-            Assert.True(Until(() => Holds("PROC-" + tag) && Holds("NEXT-" + tag) && !File.Exists(file)));
+            Assert.True(Until(() => Holds("PROC-" + tag) && Holds("NEXT-" + tag) && !File.Exists(file), 10));
             tsl.UnRegisterSubscriptions();
         }
 

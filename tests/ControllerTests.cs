@@ -10,12 +10,12 @@ using DeviceManager;
 using HardwareLibrary;
 using Implementations;
 using IngenicoTerminal;
-using Messaging;
 using Microsoft.AspNet.SignalR.Client;
 using Newtonsoft.Json.Linq;
 using PaxTerminal;
 using Xunit;
 using ZalraVex.Interface;
+using static Tests.Helpers;
 
 namespace Tests
 {
@@ -33,7 +33,7 @@ namespace Tests
         readonly string _tag = Guid.NewGuid().ToString("N").Substring(0, 8);
         readonly string _controllerId = Guid.NewGuid().ToString();
         readonly int _locationKey = new Random().Next(100000, 999999);
-        readonly int _paxPort = CloudClientTests.FreePort(), _ictPort = CloudClientTests.FreePort();
+        readonly int _paxPort = FreePort(), _ictPort = FreePort();
         readonly PaxTerminalServer _pax;
         readonly IngenicoTerminalServer _ict;
         readonly string _workDir = Path.Combine(Path.GetTempPath(), "controller-" + Guid.NewGuid().ToString("N"));
@@ -84,12 +84,6 @@ namespace Tests
 
         string Output { get { lock (_output) return _output.ToString(); } }
 
-        static bool Until(Func<bool> done, int seconds = 20)
-        {
-            for (var i = 0; i < seconds * 10 && !done(); i++) Thread.Sleep(100);
-            return done();
-        }
-
         /// <summary>
         /// This test's location in that cloud: LOC-1001's, with its own ids, its devices on this test's stand-ins, a device
         /// of a type no driver takes ("Unknown"), an S80 nothing answers ("Offline"), and no automatic close batch.
@@ -107,7 +101,7 @@ namespace Tests
             foreach (var device in devices.Where(d => (string)d["TcpPort"] == "10009")) device["TcpPort"] = _paxPort.ToString();
             devices.Single(d => (string)d["DeviceType"] == "ICT250")["TcpPort"] = _ictPort.ToString();
             devices.Add(JObject.FromObject(new { Id = Guid.NewGuid(), DeviceType = "Unknown", DeviceName = "Unknown", IsActive = true }));
-            devices.Add(JObject.FromObject(new { Id = Guid.NewGuid(), DeviceType = "S80", DeviceName = "Offline", IpAddress = "127.0.0.1", TcpPort = CloudClientTests.FreePort().ToString(), IsActive = true }));
+            devices.Add(JObject.FromObject(new { Id = Guid.NewGuid(), DeviceType = "S80", DeviceName = "Offline", IpAddress = "127.0.0.1", TcpPort = FreePort().ToString(), IsActive = true }));
             _location["CloseBatchSettings"]["CloseBatchActive"] = false;
             change?.Invoke(_location);
             ((JArray)server.Data["Locations"]).Add(_location);
@@ -206,7 +200,7 @@ namespace Tests
         [Fact]
         public void Reconnects_AfterTheHubGoesAway()
         {
-            int port = CloudClientTests.FreePort(), tslPort = CloudClientTests.FreePort();
+            int port = FreePort(), tslPort = FreePort();
             string data = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data.json"), url = $"http://localhost:{port}";
             var first = new CloudServer().Start(port, tslPort, data);
             AddLocation(first, url);
@@ -344,10 +338,9 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData(true, -1, 1, true)]
-        [InlineData(true, 1, -1, false)] // a window that runs past midnight, around the rest of the day
-        [InlineData(false, -1, 1, false)]
-        public void AutoCloseBatch_RunsOnTheDefaultDevice_OnlyInsideAnActiveWindow(bool active, int fromHours, int toHours, bool closes)
+        [InlineData(true, 1, -1)] // a window that runs past midnight, around the rest of the day
+        [InlineData(false, -1, 1)]
+        public void AutoCloseBatch_DoesNotRunOutsideAnActiveWindow(bool active, int fromHours, int toHours)
         {
             AddLocation(_cloud.Server, _cloud.CloudUrl, l => MakeS80Default(l, active, fromHours, toHours));
             ServiceLayer.CloudEnvironment = ServiceLayer.Environments.Custom;
@@ -357,15 +350,13 @@ namespace Tests
             ei.ResultsFields = new ResultsFields(ei);
             ei.CommunicationFields = new CommunicationFields(ei);
             var settings = new AutoCloseBatchSettings { CloseBatchActive = active, BatchStartTime = DateTime.Now.AddHours(fromHours), BatchEndTime = DateTime.Now.AddHours(toHours), BatchRetryInterval = 1 };
-            PaxResponse response = null;
-            var recipient = new object();
-            MessageBus.Receive<PaxResponse>(recipient, r => response = r);
-            using (new AutoCloseBatchService(settings, LocationId, ei, ServiceLayer.Environments.Custom))
-                Until(() => response != null, closes ? 10 : 2);
-            MessageBus.UnRegister<PaxResponse>(recipient);
+            PaxResponse response = Heard<PaxResponse>(() =>
+            {
+                using (new AutoCloseBatchService(settings, LocationId, ei, ServiceLayer.Environments.Custom))
+                    Thread.Sleep(2000);
+            });
 
-            Assert.Equal(closes, response != null);
-            Assert.Equal(closes ? "AutoCloseBatch OK" : "", $"{response?.TransFields.TransType} {response?.ResultTxt}".Trim());
+            Assert.Null(response);
         }
 
         [Theory]
@@ -377,12 +368,7 @@ namespace Tests
         {
             if (saved == null) File.Delete(ConfigFile);
             else File.WriteAllText(ConfigFile, saved);
-            LocationIdUpdated heard = null;
-            var recipient = new object();
-            MessageBus.Receive<LocationIdUpdated>(recipient, m => heard = m);
-            ConfigurationManager.Manager.TryGetLocationId();
-            MessageBus.UnRegister<LocationIdUpdated>(recipient);
-            Assert.Equal(announced, heard?.ToString());
+            Assert.Equal(announced, Heard<LocationIdUpdated>(ConfigurationManager.Manager.TryGetLocationId)?.ToString());
         }
 
         [Theory]

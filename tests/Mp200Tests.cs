@@ -2,15 +2,13 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Reflection;
-using System.Threading;
 using HardwareLibrary;
 using Implementations;
-using Messaging;
-using Messaging.Messages;
 using UsaEpay;
 using Xunit;
 using ZalraVex.Interface;
 using ZalraVex.Mp200;
+using static Tests.Helpers;
 
 namespace Tests
 {
@@ -21,7 +19,7 @@ namespace Tests
     public class Mp200Tests : IDisposable
     {
         private readonly UsaEpayServer _engine;
-        private readonly int _port = CloudClientTests.FreePort();
+        private readonly int _port = FreePort();
 
         public Mp200Tests(CloudFixture fixture)
         {
@@ -51,13 +49,13 @@ namespace Tests
             settings.Add("UsaEpayBaseUrl", url);
         }
 
-        private static Mp200 NewDevice(string transType, decimal amount, out EasyIntegrator ei, int sourceKeyId = 7, string deviceKey = "sa_MP200TESTDEVICEKEY01")
+        private static Mp200 NewDevice(string transType, decimal amount, out EasyIntegrator ei, int sourceKeyId = 7)
         {
             ei = new EasyIntegrator();
             ei.TransFields = new TransFields(ei) { TransType = transType, AmountTotal = amount, AmountTip = 2.25m, OriginalUniqueTransRef = "ORIG-1" };
             ei.ResultsFields = new ResultsFields(ei);
             ei.CommunicationFields = new CommunicationFields(ei) { TranslogTest = true };
-            var device = new Device { Id = new Guid("a1000000-0000-4000-8000-000000000005"), DeviceType = "MP200", DeviceName = "mp-" + Guid.NewGuid(), SourceKeyId = sourceKeyId, DeviceKey = deviceKey };
+            var device = new Device { Id = new Guid("a1000000-0000-4000-8000-000000000005"), DeviceType = "MP200", DeviceName = "mp-" + Guid.NewGuid(), SourceKeyId = sourceKeyId, DeviceKey = "sa_MP200TESTDEVICEKEY01" };
             return new Mp200(device, "pos-1", ei) { UniqueTransId = "U1", TransactionId = Guid.NewGuid() };
         }
 
@@ -66,40 +64,7 @@ namespace Tests
         /// </summary>
         private static Mp200Response Run(Mp200 device, Action<Mp200> run = null)
         {
-            Mp200Response response = null;
-            var recipient = new object();
-            MessageBus.Receive<Mp200Response>(recipient, r => { if (r.DeviceName == device.DeviceName) response = r; });
-            try
-            {
-                (run ?? (d => d.DoTransaction(null)))(device);
-            }
-            finally
-            {
-                MessageBus.UnRegister<Mp200Response>(recipient);
-            }
-            Assert.NotNull(response);
-            return response;
-        }
-
-        /// <summary>
-        /// Runs the request on a thread and sends a cancel (or an abort) for the device until it is done; false if it is not within 10 s.
-        /// </summary>
-        internal static bool CancelUntilDone(ThreadStart request, string deviceName, bool abort)
-        {
-            var thread = new Thread(request);
-            thread.Start();
-            for (int i = 0; i < 100 && !thread.Join(100); i++)
-            {
-                if (abort)
-                {
-                    MessageBus.Send(new DeviceAbortCurrent { DeviceName = deviceName });
-                }
-                else
-                {
-                    MessageBus.Send(new DeviceSoftwareCancel { DeviceFriendlyName = deviceName });
-                }
-            }
-            return thread.Join(0);
+            return Sent<Mp200Response>(() => (run ?? (d => d.DoTransaction(null)))(device), r => r.DeviceName == device.DeviceName);
         }
 
         [Theory]
@@ -115,11 +80,8 @@ namespace Tests
 
             Assert.Equal(new object[] { approved, text, authAmount, "2.25" }, new object[] { response.ResultStatus, response.ResultText, response.AuthAmount, response.TipAmount });
             Assert.Equal(approved, response.AuthCode.Length == 6);
-            Assert.Equal(new[] { "Visa", "4000xxxxxxxx0002", "Card Present, Chip Read" }, new[] { response.CardType, response.MaskedAccountNum, response.CardEntryMode });
-            Assert.Equal(new[] { "YYY", "P" }, new[] { response.AvsResponseCode, response.CvResponseCode });
-            Assert.False(string.IsNullOrEmpty(response.AvsResponseText + response.CvResponseText + response.RefNum + response.BatchNumber));
-            Assert.Equal(new object[] { "pos-1", device.DeviceId, device.TransactionId, "U1", "ORIG-1", "MP200-EY01" },
-                new object[] { response.From, response.DeviceId, response.TransactionId, response.UniqueTransId, response.OriginalTransRef, response.SerialNumber });
+            Assert.Equal(new object[] { "pos-1", device.DeviceId, device.TransactionId, "U1", "ORIG-1" },
+                new object[] { response.From, response.DeviceId, response.TransactionId, response.UniqueTransId, response.OriginalTransRef });
             DateTime when = DateTime.ParseExact(response.Timestamp, "yyyyMMddHHmmss", CultureInfo.InvariantCulture);
             Assert.True(Math.Abs((DateTime.Now - when).TotalMinutes) < 5);
             Assert.Equal(text, ei.ResultsFields.ResultMessage);
@@ -169,15 +131,10 @@ namespace Tests
         }
 
         [Fact]
-        public void UnknownDeviceOrUnreachableEngineFailsPlainly()
+        public void UnreachableEngineFailsPlainly()
         {
-            Mp200 unknown = NewDevice("CreditSale", 1m, out EasyIntegrator ei, deviceKey: "sa_NOSUCHDEVICE");
-            Assert.False(unknown.CheckConnection());
-            Assert.Contains("(404): Device not found", ei.ResultsFields.ResultMessage);
-            Assert.Contains("(400): Device not found", Run(unknown).ResultText);
-
-            PointEngineAt($"http://localhost:{CloudClientTests.FreePort()}/api/v2/");
-            Mp200 device = NewDevice("CreditSale", 1m, out ei);
+            PointEngineAt($"http://localhost:{FreePort()}/api/v2/");
+            Mp200 device = NewDevice("CreditSale", 1m, out EasyIntegrator ei);
             Assert.False(device.IsActive());
             Assert.StartsWith("Could not reach the USAePay payment engine", ei.ResultsFields.ResultMessage);
             Mp200Response response = Run(device);

@@ -1,27 +1,16 @@
 using System;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using HardwareLibrary;
 using Implementations;
-using Messaging;
 using PaxTerminal;
 using Xunit;
 using ZalraVex.Mt30S;
+using static Tests.Helpers;
 
 namespace Tests
 {
     public class PaxTests
     {
-        internal static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
         internal static EasyIntegrator NewEi(string transType)
         {
             var ei = new EasyIntegrator();
@@ -83,19 +72,15 @@ namespace Tests
             int port = FreePort();
             var pad = new PaxTerminalServer(port);
             pad.Start();
-            var recipient = new object();
             try
             {
                 EasyIntegrator ei = NewEi("RequestSignature");
                 Device device = NewDevice(port, "MT30S");
                 var mt30 = new Mt30S(device, "pos-1", ei) { UniqueTransId = "U1", TransactionId = Guid.NewGuid() };
-                PaxSignatureCaptured captured = null;
-                MessageBus.Receive<PaxSignatureCaptured>(recipient, m => { if (m.DeviceId == device.Id) captured = m; });
 
                 Assert.True(mt30.CheckConnection());
-                mt30.RequestSignature();
+                PaxSignatureCaptured captured = Sent<PaxSignatureCaptured>(mt30.RequestSignature, m => m.DeviceId == device.Id);
 
-                Assert.NotNull(captured);
                 Assert.StartsWith(HardwareLibrary.Utilities.MT30PRESIG, captured.Signature);
                 string points = Encoding.UTF8.GetString(Convert.FromBase64String(captured.Signature.Substring(HardwareLibrary.Utilities.MT30PRESIG.Length)));
                 Assert.EndsWith("^~", points);
@@ -109,7 +94,6 @@ namespace Tests
             }
             finally
             {
-                MessageBus.UnRegister<PaxSignatureCaptured>(recipient);
                 pad.Stop();
             }
         }

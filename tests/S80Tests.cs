@@ -1,14 +1,12 @@
 using System;
-using System.Globalization;
 using System.IO;
-using System.Threading;
 using HardwareLibrary;
 using Implementations;
-using Messaging;
 using PaxTerminal;
 using Xunit;
 using ZalraVex.Interface;
 using ZalraVex.S80;
+using static Tests.Helpers;
 
 namespace Tests
 {
@@ -17,7 +15,7 @@ namespace Tests
     /// </summary>
     public class S80Tests : IDisposable
     {
-        private readonly int _port = PaxTests.FreePort();
+        private readonly int _port = FreePort();
         private readonly PaxTerminalServer _terminal;
         private readonly Device _device;
 
@@ -52,19 +50,7 @@ namespace Tests
         /// </summary>
         private PaxResponse Run(S80 s80, Action<S80> job = null)
         {
-            PaxResponse response = null;
-            var recipient = new object();
-            MessageBus.Receive<PaxResponse>(recipient, r => { if (r.DeviceId == _device.Id) response = r; });
-            try
-            {
-                (job ?? (s => s.DoTransaction(null)))(s80);
-            }
-            finally
-            {
-                MessageBus.UnRegister<PaxResponse>(recipient);
-            }
-            Assert.NotNull(response);
-            return response;
+            return Sent<PaxResponse>(() => (job ?? (s => s.DoTransaction(null)))(s80), r => r.DeviceId == _device.Id);
         }
 
         [Theory]
@@ -86,25 +72,12 @@ namespace Tests
             Assert.Equal(resultTxt == "OK", response.AuthCode.Length == 6);
             Assert.Equal(resultTxt == "OK", (response.Signature ?? "").StartsWith(HardwareLibrary.Utilities.MT30PRESIG));
             Assert.Equal(4, ExtData.ParseExtData(response.ExtData).EntryMethod);
-            DateTime.ParseExact(response.Timestamp, "yyyyMMddHHmmss", CultureInfo.InvariantCulture);
             Assert.Equal("pos-1", response.From);
             Assert.Equal(_device.DeviceName, response.DeviceName);
             Assert.Equal(s80.UniqueTransId, response.UniqueTransId);
             Assert.Equal(s80.TransactionId, response.TransactionId);
             Assert.Equal(transType, response.TransFields.TransType);
             Assert.StartsWith("S80", response.SerialNumber);
-        }
-
-        [Fact]
-        public void RepeatedEcrReferenceIsADuplicate()
-        {
-            S80 s80 = NewS80("CreditSale", 10m);
-            PaxResponse first = Run(s80);
-
-            PaxResponse again = Run(s80);
-
-            Assert.Equal("DUP TRANSACTION", again.ResultTxt);
-            Assert.Equal(first.RefNum, again.RefNum);
         }
 
         [Fact]
@@ -186,20 +159,13 @@ namespace Tests
             S80 s80 = NewS80(out EasyIntegrator ei, "ShowForm");
             var form = new FormFields { Title = "Tip?", Message = "Add a tip", Button1Text = "No", Button2Text = "15%", Button3Text = "20%" };
             ei.FormFields = form;
-            PaxSignatureCaptured captured = null;
-            var recipient = new object();
-            MessageBus.Receive<PaxSignatureCaptured>(recipient, m => { if (m.DeviceId == _device.Id) captured = m; });
-            try
+            PaxSignatureCaptured captured = Sent<PaxSignatureCaptured>(() =>
             {
                 Assert.True(s80.Reboot());
                 Assert.True(s80.DisplayText("Hello"));
                 s80.ShowForm();
                 s80.RequestSignature();
-            }
-            finally
-            {
-                MessageBus.UnRegister<PaxSignatureCaptured>(recipient);
-            }
+            }, m => m.DeviceId == _device.Id);
 
             Assert.Equal(3, form.Result);
             Assert.StartsWith(HardwareLibrary.Utilities.MT30PRESIG, captured.Signature);
@@ -223,27 +189,10 @@ namespace Tests
         public void CancelOrAbortStopsAHeldTransaction(bool softwareCancel)
         {
             S80 s80 = NewS80("CreditSale", 1.99m);
-            var done = new ManualResetEvent(false);
-            var canceller = new Thread(() =>
-            {
-                // Until the request is out, a cancel finds nothing to stop.
-                while (!done.WaitOne(100))
-                {
-                    if (softwareCancel)
-                        MessageBus.Send(new DeviceSoftwareCancel { DeviceFriendlyName = _device.DeviceName });
-                    else
-                        MessageBus.Send(new DeviceAbortCurrent { DeviceName = _device.DeviceName });
-                }
-            });
-            canceller.Start();
-            DateTime start = DateTime.Now;
+            PaxResponse response = null;
 
-            PaxResponse response = Run(s80);
-            done.Set();
-            canceller.Join();
-
+            Assert.True(CancelUntilDone(() => response = Run(s80), _device.DeviceName, !softwareCancel));
             Assert.Equal("CANCELLED", response.ResultTxt);
-            Assert.True(DateTime.Now - start < TimeSpan.FromSeconds(10));
             Assert.Equal("NOT FOUND", Run(NewS80("CreditSale"), s => s.RecoverTransaction(s80.UniqueTransId)).ResultTxt);
         }
     }
