@@ -16,6 +16,7 @@ namespace DeviceManager
     public class AutoCloseBatchService : IDisposable
     {
         private readonly string _locationId;
+        private readonly object _checking = new object();
         private readonly Timer _timer;
         private DateTime _closedOn;
         private DateTime _nextTry;
@@ -44,7 +45,7 @@ namespace DeviceManager
             DateTime now = DateTime.Now;
             TimeSpan start = settings?.BatchStartTime.TimeOfDay ?? TimeSpan.Zero, end = settings?.BatchEndTime.TimeOfDay ?? TimeSpan.Zero;
             bool inWindow = start <= end ? now.TimeOfDay >= start && now.TimeOfDay < end : now.TimeOfDay >= start || now.TimeOfDay < end;
-            if (settings?.CloseBatchActive != true || !inWindow || _closedOn == now.Date || now < _nextTry || !Monitor.TryEnter(_timer))
+            if (settings?.CloseBatchActive != true || !inWindow || _closedOn == now.Date || now < _nextTry || !Monitor.TryEnter(_checking))
             {
                 return;
             }
@@ -59,7 +60,7 @@ namespace DeviceManager
             }
             finally
             {
-                Monitor.Exit(_timer);
+                Monitor.Exit(_checking);
             }
         }
 
