@@ -118,6 +118,30 @@ namespace Tests
             });
         }
 
+        [Fact]
+        public void SavesTheBmpAndJpgAtTheReductionSet()
+        {
+            var utilities = new Sig(null) { SignatureReduction = 50 };
+            InFolder((folder, path) =>
+            {
+                try
+                {
+                    Assert.True(Sig.SaveSignatureAsBmp(Signature("MT30"), folder + "/s.bmp") && Sig.SaveSignatureAsJPG(Signature("MT30"), folder + "/s.jpg"));
+                    using (var bmp = new Bitmap(Path.Combine(path, "s.bmp")))
+                    using (var jpg = new Bitmap(Path.Combine(path, "s.jpg")))
+                        Assert.Equal(new[] { new Size(256, 104), new Size(256, 104) }, new[] { bmp.Size, jpg.Size });
+                }
+                finally { utilities.SignatureReduction = 60; }
+            });
+        }
+
+        [Fact]
+        public void ShowSignatureWithNoScreenReportsItAndReturns()
+        {
+            var shown = Helpers.Sent<Messaging.Messages.ShowException>(() => new Sig(new EasyIntegrator()).ShowSignature(Signature("MT30")), e => true);
+            Assert.StartsWith("Unable to show signature", shown.Exception.Message);
+        }
+
         [Theory]
         [InlineData("   ")]
         [InlineData("10,10^20,20^65535,65535^~")] // Clover: no drawing for it

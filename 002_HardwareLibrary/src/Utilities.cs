@@ -41,7 +41,7 @@ namespace HardwareLibrary
         public bool showDialog { get { return _showDialog; } set { _showDialog = value; } }
 
         static int _signatureReduction = 60;
-        public int SignatureReduction { get { return _signatureReduction; } set { _signatureReduction = value; } }
+        public int SignatureReduction { get { return m_SignatureReduction; } set { m_SignatureReduction = value; } }
 
         static int m_SignatureReduction = 60;
 
@@ -88,22 +88,33 @@ namespace HardwareLibrary
             try
             {
                 // The dialog runs on its own STA thread, which WPF requires for windows. Join
-                // blocks the caller until the dialog closes.
+                // blocks the caller until the dialog closes; what the thread throws is thrown
+                // again here.
+                Exception error = null;
                 Thread newThread = new Thread(() =>
                 {
-                    // The lifetime scope keeps the screen and its dependencies scoped to this one
-                    // display.
-                    using (IOC.Kernel.Container.BeginLifetimeScope())
+                    try
                     {
-                        var sc = IOC.Kernel.Container.GetInstance<ICipScreen>();
-                        MessageBus.Send<M.SignatureCaptured>(new M.SignatureCaptured() {Signature = signature});
-                        MessageBus.Send<M.UpdateProgressLabel>(new M.UpdateProgressLabel() { Text = "Display Signature"});
-                        sc.ShowDialog();
+                        // The lifetime scope keeps the screen and its dependencies scoped to this one
+                        // display.
+                        using (IOC.Kernel.Container.BeginLifetimeScope())
+                        {
+                            var sc = IOC.Kernel.Container.GetInstance<ICipScreen>();
+                            MessageBus.Send<M.SignatureCaptured>(new M.SignatureCaptured() {Signature = signature});
+                            MessageBus.Send<M.UpdateProgressLabel>(new M.UpdateProgressLabel() { Text = "Display Signature"});
+                            sc.ShowDialog();
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        error = ex;
                     }
                 }) {IsBackground = false};
                 newThread.SetApartmentState(ApartmentState.STA);
                 newThread.Start();
                 newThread.Join();
+                if (error != null)
+                    throw error;
             }
             catch (Exception ex)
             {
@@ -394,9 +405,10 @@ namespace HardwareLibrary
                     {
                         byte[] data = Convert.FromBase64String(signature);
                         ms.Write(data, 0, data.Length);
-                        // GDI+ needs the stream to stay open for the bitmap's lifetime, yet the
-                        // stream is disposed here as the method returns.
-                        return new Bitmap(ms);
+                        // GDI+ needs the stream to stay open for the bitmap's lifetime, so the
+                        // image is copied into a bitmap that does not use the stream disposed here.
+                        using (Bitmap image = new Bitmap(ms))
+                            return new Bitmap(image);
                     }
             }
 
@@ -457,7 +469,8 @@ namespace HardwareLibrary
                             }
                         }
 
-                        g.DrawString(approval, new Font(FontFamily.GenericSansSerif, 18), new SolidBrush(Color.Black), 1, 177);
+                        using (Font font = new Font(FontFamily.GenericSansSerif, 18))
+                            g.DrawString(approval, font, Brushes.Black, 1, 177);
                         g.Save();
                     }
                 }
@@ -474,26 +487,28 @@ namespace HardwareLibrary
 
             var signatureBytes = Convert.FromBase64String(signature);
 
-            Graphics g = Graphics.FromImage(_bitmap);
-            // Drawing is scaled by 1.6, so device coordinates up to about 320 by 129 fit the 512
-            // by 207 bitmap.
-            g.ScaleTransform(PCL_SHOW_SCALE, PCL_SHOW_SCALE);
-            g.Clear(Color.White);
-
-            using (Pen pen = new Pen(Color.Black, 1))
+            using (Graphics g = Graphics.FromImage(_bitmap))
             {
-                // Bytes come in X,Y pairs. A Y of 255 is treated as pen-up, so no line is drawn
-                // into or out of it. An odd byte count makes the last pair read past the end of
-                // the array.
-                Point prior = new Point(signatureBytes[0], signatureBytes[1]);
-                for (int numPoints = 2; numPoints < signatureBytes.Length; numPoints += 2)
+                // Drawing is scaled by 1.6, so device coordinates up to about 320 by 129 fit the 512
+                // by 207 bitmap.
+                g.ScaleTransform(PCL_SHOW_SCALE, PCL_SHOW_SCALE);
+                g.Clear(Color.White);
+
+                using (Pen pen = new Pen(Color.Black, 1))
                 {
-                    Point current = new Point(signatureBytes[numPoints], signatureBytes[numPoints + 1]);
-                    if (current.Y != 255 && prior.Y != 255)
+                    // Bytes come in X,Y pairs. A Y of 255 is treated as pen-up, so no line is drawn
+                    // into or out of it. An odd byte count makes the last pair read past the end of
+                    // the array.
+                    Point prior = new Point(signatureBytes[0], signatureBytes[1]);
+                    for (int numPoints = 2; numPoints < signatureBytes.Length; numPoints += 2)
                     {
-                        g.DrawLine(pen, prior, current);
+                        Point current = new Point(signatureBytes[numPoints], signatureBytes[numPoints + 1]);
+                        if (current.Y != 255 && prior.Y != 255)
+                        {
+                            g.DrawLine(pen, prior, current);
+                        }
+                        prior = current;
                     }
-                    prior = current;
                 }
             }
             return _bitmap;
@@ -576,39 +591,41 @@ namespace HardwareLibrary
 
             Bitmap _bitmap = new Bitmap(PictureBoxWidth, PictureBoxHeight);
 
-            Graphics g = Graphics.FromImage(_bitmap);
-            g.ScaleTransform(PCL_SHOW_SCALE, PCL_SHOW_SCALE);
-            g.Clear(Color.White);
-
-            using (Pen pen = new Pen(Color.Black, 1.5f))
+            using (Graphics g = Graphics.FromImage(_bitmap))
             {
-                Point prior = new Point((int)Math.Round(int.Parse(arrOriginalBytes[0])*mtXMultiplier, MidpointRounding.AwayFromZero), int.Parse(arrOriginalBytes[1]));
-                for (int numPoints = 2; numPoints < arrOriginalBytes.Count; numPoints += 2)
+                g.ScaleTransform(PCL_SHOW_SCALE, PCL_SHOW_SCALE);
+                g.Clear(Color.White);
+
+                using (Pen pen = new Pen(Color.Black, 1.5f))
                 {
-                    // After a 65535 pen-up marker, the next pair is skipped as well.
-                    if (prior.X == 65535 || prior.Y == 65535)
-                    { 
-                        numPoints += 2;
-                    }
-                    if (numPoints >= arrOriginalBytes.Count)
+                    Point prior = new Point((int)Math.Round(int.Parse(arrOriginalBytes[0])*mtXMultiplier, MidpointRounding.AwayFromZero), int.Parse(arrOriginalBytes[1]));
+                    for (int numPoints = 2; numPoints < arrOriginalBytes.Count; numPoints += 2)
                     {
-                        continue;
-                    }
-                    if (arrOriginalBytes[numPoints] == "~" || numPoints + 1 >= arrOriginalBytes.Count || arrOriginalBytes[numPoints + 1] == "~")
-                    { 
-                        continue;
-                    }
+                        // After a 65535 pen-up marker, the next pair is skipped as well.
+                        if (prior.X == 65535 || prior.Y == 65535)
+                        { 
+                            numPoints += 2;
+                        }
+                        if (numPoints >= arrOriginalBytes.Count)
+                        {
+                            continue;
+                        }
+                        if (arrOriginalBytes[numPoints] == "~" || numPoints + 1 >= arrOriginalBytes.Count || arrOriginalBytes[numPoints + 1] == "~")
+                        { 
+                            continue;
+                        }
 
 
-                    Point current = new Point((int)Math.Round(int.Parse(arrOriginalBytes[numPoints])*mtXMultiplier, MidpointRounding.AwayFromZero), int.Parse(arrOriginalBytes[numPoints+1]));
+                        Point current = new Point((int)Math.Round(int.Parse(arrOriginalBytes[numPoints])*mtXMultiplier, MidpointRounding.AwayFromZero), int.Parse(arrOriginalBytes[numPoints+1]));
 
-                    // A zero or 65535 in either point suppresses the line, yet prior still
-                    // advances to current.
-                    if (current.Y != 0 && current.X != 0 && current.Y != 65535 && current.X != 65535 && prior.Y != 0 && prior.X != 0 && prior.Y != 65535 && prior.X != 65535)
-                    {
-                        g.DrawLine(pen, prior, current);
+                        // A zero or 65535 in either point suppresses the line, yet prior still
+                        // advances to current.
+                        if (current.Y != 0 && current.X != 0 && current.Y != 65535 && current.X != 65535 && prior.Y != 0 && prior.X != 0 && prior.Y != 65535 && prior.X != 65535)
+                        {
+                            g.DrawLine(pen, prior, current);
+                        }
+                        prior = current;
                     }
-                    prior = current;
                 }
             }
             return _bitmap;
