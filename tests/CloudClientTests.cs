@@ -1,7 +1,9 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Threading;
 using Cloud;
 using HardwareLibrary;
 using Implementations;
@@ -157,11 +159,14 @@ namespace Tests
             Assert.Null(new ServiceLayer().GetAutoCloseBatchSettings(9999));
         }
 
-        [Fact]
-        public void TslClass_BeginsWithTheServersIds_SendsTheResult_AndFindsItByItsId()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)] // with no parameters document the constructor throws part way
+        public void TslClass_BeginsWithTheServersIds_SendsTheResult_AndFindsItByItsId(bool noParams)
         {
             var tag = Tag();
             var ei = NewEi(tag);
+            if (noParams) ei.DocParams = null;
             var tsl = new TSLClass(ei);
             tsl.BeginTransaction();
             Assert.True(Until(() => tsl.ExternalTransactionId != null, 10));
@@ -178,9 +183,10 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData(false)]
-        [InlineData(true)]
-        public void TslClass_RefusedBeginsWithLocalIds_ARefusedResultIsStoredAndResentAfterTheNextSend(bool recovered)
+        [InlineData(false, "en-US")]
+        [InlineData(true, "en-US")]
+        [InlineData(true, "de-DE")] // the saved line's time prefix is still 14 characters
+        public void TslClass_RefusedBeginsWithLocalIds_ARefusedResultIsStoredAndResentAfterTheNextSend(bool recovered, string culture)
         {
             var tag = Tag();
             var ei = NewEi(tag);
@@ -190,8 +196,14 @@ namespace Tests
             tsl.BeginTransaction();
             Assert.True(Until(() => tsl.ExternalTransactionId != null, 10));
             lock (_server.Begun) Assert.DoesNotContain(_server.Begun, b => (string)b["ExternalTransactionId"] == tsl.ExternalTransactionId);
-            if (recovered) tsl.SendRecoveredTransaction();
-            else tsl.SendData();
+            var callers = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo(culture);
+            try
+            {
+                if (recovered) tsl.SendRecoveredTransaction();
+                else tsl.SendData();
+            }
+            finally { Thread.CurrentThread.CurrentCulture = callers; }
             Assert.True(Until(() => File.Exists(file) && File.ReadAllText(file).Contains("PROC-" + tag), 10));
             Assert.False(Holds("PROC-" + tag));
             _server.RefuseTransactions = false;
@@ -199,6 +211,20 @@ namespace Tests
             tsl.SendData();
             Assert.True(Until(() => Holds("PROC-" + tag) && Holds("NEXT-" + tag) && !File.Exists(file), 10));
             tsl.UnRegisterSubscriptions();
+        }
+
+        [Fact]
+        public void TslClass_AResultThatCannotReachTheTslIsStoredAndResentLater()
+        {
+            var tag = Tag();
+            var ei = NewEi(tag);
+            var file = MissingFile(Path.Combine(new DirectoryInfo(Log.GetLogPath()).Parent.FullName, "Log", "EIServer"));
+            ei.CommunicationFields.ReportingEndpoint = eReportingEndpoint.dev;
+            new TSLClass(ei).SendData();
+            Assert.True(Until(() => File.Exists(file) && File.ReadAllText(file).Contains("PROC-" + tag), 10));
+            ei.CommunicationFields.ReportingEndpoint = eReportingEndpoint.local;
+            new TSLClass(ei).SendData();
+            Assert.True(Until(() => Holds("PROC-" + tag) && !File.Exists(file), 10));
         }
 
         [Theory]

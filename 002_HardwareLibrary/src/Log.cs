@@ -557,6 +557,12 @@ namespace HardwareLibrary
             return Directory.GetFiles(rootPath, "*" + fileSearchPattern).ToList();
         }
 
+        /// <summary>
+        /// Held while a line is added to an adhoc file, and while the saved results are read,
+        /// resent and deleted.
+        /// </summary>
+        internal static readonly object AdhocLogLock = new object();
+
         public static void AdhocLog(string fileName, string message)
         {
             //Build the root path of the eiservers log directory
@@ -573,7 +579,8 @@ namespace HardwareLibrary
             }
             try
             {
-                File.AppendAllText(string.Format("{0}{1}", rootPath, fileName), message);
+                lock (AdhocLogLock)
+                    File.AppendAllText(string.Format("{0}{1}", rootPath, fileName), message);
             }
             catch (Exception ex)
             {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.IO.Abstractions;
 using System.Linq;
@@ -109,6 +110,9 @@ namespace HardwareLibrary
             _easyIntegrator = easyIntegrator;
             try
             {
+                // Device and BaseUrl are set first, so that sends still work when a later step throws.
+                Device = new SnDevice();
+                setBaseURL();
                 var computerName = Environment.MachineName;
                 ComputerName = computerName;
                 communicationFields = new CommunicationFields(easyIntegrator);
@@ -135,10 +139,6 @@ namespace HardwareLibrary
                 DeviceName = pads.GetAttribute("SelectedDevice");
                 Processor = _easyIntegrator.ConfigFields.Processor;
                 transFields.AllowPartialApprovals = _easyIntegrator.ConfigFields.AllowPartialApprovals;
-                Device = new SnDevice();
-                // BaseUrl is set last; if any earlier step throws, the exception is only logged
-                // and BaseUrl stays null, so later requests go to a URL made from null.
-                setBaseURL();
             }
             catch (Exception ex)
             {
@@ -190,7 +190,7 @@ namespace HardwareLibrary
                                     Text = $"TSL ERROR - Could not send transaction to TSL."
                                 });
                                 DateTime date = System.DateTime.Now;
-                                string timeNow = date.ToString("hh:mm:ss tt");
+                                string timeNow = date.ToString("hh:mm:ss tt", CultureInfo.InvariantCulture);
                                 string dateNow = date.ToString("yyyy-M-dd");
                                 // Saved results go to a file whose name starts with the date, and
                                 // one line is added per failed send; SendMissingTransactionLogs
@@ -207,6 +207,8 @@ namespace HardwareLibrary
                     {
                         Text = $"Exception in TSLClass.sendData : {ex.Message}"
                     });
+                    // A result the TSL could not be reached with is saved like a refused one.
+                    Log.AdhocLog($"{DateTime.Now:yyyy-M-dd}MissingTransactionResult.txt", $"{DateTime.Now.ToString("hh:mm:ss tt", CultureInfo.InvariantCulture)} - {dataToSend}{Environment.NewLine}");
                 }
                 finally
                 {
@@ -219,64 +221,68 @@ namespace HardwareLibrary
         private void SendMissingTransactionLogs()
         {
             // Called from the finally block of every background send, so saved results are retried
-            // after each transaction whether or not that transaction was sent.
-            var transactionLogs = Log.GetMissingTransactionLogs("MissingTransactionResult.txt");
-            if (transactionLogs == null || !transactionLogs.Any()) return;
-            var logLines = new List<string>();
-            try
+            // after each transaction whether or not that transaction was sent. The lock keeps other
+            // sends from saving a result between the read and the delete, where it would be lost.
+            lock (Log.AdhocLogLock)
             {
-                foreach (string transactionLog in transactionLogs)
+                var transactionLogs = Log.GetMissingTransactionLogs("MissingTransactionResult.txt");
+                if (transactionLogs == null || !transactionLogs.Any()) return;
+                var logLines = new List<string>();
+                try
                 {
-                    //Remove Time for logging
-                    logLines.AddRange(File.ReadAllLines(transactionLog).Select(l => l.Substring(14)));
-                }
-                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-                var request = (HttpWebRequest)WebRequest.Create(BaseUrl + "/TransactionResults");
-                request.ContentType = "application/json";
-                request.Method = "POST";
-                request.Headers.Add("apikey", "YOUR_API_KEY");
-                // Joins the saved bodies into one {"TransactionResults": [...]} array so every
-                // saved result goes in a single request; this only holds if each saved line is one
-                // complete JSON object.
-                var finalResult = $"{{" + "\"TransactionResults\"" + $" : [{string.Join(",", logLines)}]" + $"}}";
-                using (var streamWriter = new StreamWriter(request.GetRequestStream()))
-                {
-                    streamWriter.Write(finalResult);
-                    streamWriter.Flush();
-                    streamWriter.Close();
-                    var response = (HttpWebResponse)request.GetResponse();
-                    if (response.StatusCode != HttpStatusCode.OK)
+                    foreach (string transactionLog in transactionLogs)
                     {
-                        MessageBus.Send(new LogMessage
-                        {
-                            Text = $"Unable to send missing transactions to TSL - HttpStatusCode {response.StatusCode}."
-                        });
+                        //Remove Time for logging
+                        logLines.AddRange(File.ReadAllLines(transactionLog).Select(l => l.Substring(14)));
                     }
-                    using (var streamReader = new StreamReader(response.GetResponseStream()))
+                    ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
+                    var request = (HttpWebRequest)WebRequest.Create(BaseUrl + "/TransactionResults");
+                    request.ContentType = "application/json";
+                    request.Method = "POST";
+                    request.Headers.Add("apikey", "YOUR_API_KEY");
+                    // Joins the saved bodies into one {"TransactionResults": [...]} array so every
+                    // saved result goes in a single request; this only holds if each saved line is one
+                    // complete JSON object.
+                    var finalResult = $"{{" + "\"TransactionResults\"" + $" : [{string.Join(",", logLines)}]" + $"}}";
+                    using (var streamWriter = new StreamWriter(request.GetRequestStream()))
                     {
-                        var result = streamReader.ReadToEnd();
-                        var javaScriptSerializer = new JavaScriptSerializer();
-                        var webResult = javaScriptSerializer.Deserialize<MissingTransactionsResponse>(result);
-                        // All three checks must pass before the files are removed; a 200 status
-                        // alone is not enough.
-                        if (webResult.Success && webResult.Result && webResult.StatusCode == 200)
+                        streamWriter.Write(finalResult);
+                        streamWriter.Flush();
+                        streamWriter.Close();
+                        var response = (HttpWebResponse)request.GetResponse();
+                        if (response.StatusCode != HttpStatusCode.OK)
                         {
-                            // Files are deleted only when the server confirms the whole batch, so
-                            // on any failure every saved result stays on disk and is sent again
-                            // after the next send.
-                            foreach (string log in transactionLogs)
-                                File.Delete(log);
+                            MessageBus.Send(new LogMessage
+                            {
+                                Text = $"Unable to send missing transactions to TSL - HttpStatusCode {response.StatusCode}."
+                            });
                         }
+                        using (var streamReader = new StreamReader(response.GetResponseStream()))
+                        {
+                            var result = streamReader.ReadToEnd();
+                            var javaScriptSerializer = new JavaScriptSerializer();
+                            var webResult = javaScriptSerializer.Deserialize<MissingTransactionsResponse>(result);
+                            // All three checks must pass before the files are removed; a 200 status
+                            // alone is not enough.
+                            if (webResult.Success && webResult.Result && webResult.StatusCode == 200)
+                            {
+                                // Files are deleted only when the server confirms the whole batch, so
+                                // on any failure every saved result stays on disk and is sent again
+                                // after the next send.
+                                foreach (string log in transactionLogs)
+                                    File.Delete(log);
+                            }
 
+                        }
                     }
                 }
-            }
-            catch (Exception exception)
-            {
-                MessageBus.Send(new LogMessage
+                catch (Exception exception)
                 {
-                    Text = $"Exception in TSLClass.SendMissingTransactionLogs - {exception}"
-                });
+                    MessageBus.Send(new LogMessage
+                    {
+                        Text = $"Exception in TSLClass.SendMissingTransactionLogs - {exception}"
+                    });
+                }
             }
         }
 
@@ -354,14 +360,15 @@ namespace HardwareLibrary
             var serializer = new JavaScriptSerializer();
             var dataToSend = serializer.Serialize(this);
             // The single result is wrapped in the same {"TransactionResults": [...]} shape as the
-            // batch resend, and the wrapped text is also what gets saved, so a saved line can be
-            // re-sent as-is; when it is joined into a batch it nests one array inside another.
-            var responseLog = dataToSend = $"{{" + "\"TransactionResults\"" + $" : [{dataToSend}]" + $"}}";
+            // batch resend; the unwrapped result is what gets saved, so that the batch resend can
+            // join it with the others.
+            var responseLog = dataToSend;
+            dataToSend = $"{{" + "\"TransactionResults\"" + $" : [{dataToSend}]" + $"}}";
 
             // Date and time are taken before the request so that every failure path saves the line
             // under the same file name and prefix.
             string dateNow = System.DateTime.Now.ToString("yyyy-M-dd");
-            string timeNow = System.DateTime.Now.ToString("hh:mm:ss tt");
+            string timeNow = System.DateTime.Now.ToString("hh:mm:ss tt", CultureInfo.InvariantCulture);
 
             try
             {
@@ -596,8 +603,7 @@ namespace HardwareLibrary
             {
                 string url = "";
 
-                // The report URL is built here rather than from BaseUrl, and the local case uses
-                // https without a port, unlike BaseUrl.
+                // The report URL is built here rather than from BaseUrl.
                 switch (_easyIntegrator.CommunicationFields.ReportingEndpoint)
                 {
                     case eReportingEndpoint.production:
@@ -607,7 +613,7 @@ namespace HardwareLibrary
                         url = $"https://api-preview.mivono.example/Locations/{locationId}/Reports/{_easyIntegrator.TransFields.ReportName}";
                         break;
                     case eReportingEndpoint.local:
-                        url = $"https://localhost/Locations/{locationId}/Reports/{_easyIntegrator.TransFields.ReportName}";
+                        url = $"http://localhost:8811/Locations/{locationId}/Reports/{_easyIntegrator.TransFields.ReportName}";
                         break;
                     case eReportingEndpoint.dev:
                         url = $"https://api-dev.mivono.example/Locations/{locationId}/Reports/{_easyIntegrator.TransFields.ReportName}";

@@ -132,7 +132,13 @@ namespace Cloud
                     return Refused(false);
                 }
 
-                foreach (var result in Unwrap(JObject.Parse(body)))
+                var results = Unwrap(JObject.Parse(body)).ToList();
+                if (results.Any(r => r["TransactionResults"] != null))
+                {
+                    return new Reply(400, new { Success = false, Status = "BadRequest", StatusCode = 400, Error = new { Message = "A transaction result cannot hold TransactionResults." } });
+                }
+
+                foreach (var result in results)
                 {
                     Record(result);
                 }
@@ -222,9 +228,8 @@ namespace Cloud
 
         private static IEnumerable<JObject> Unwrap(JObject body)
         {
-            // TSLClass saves a recovered result already wrapped, so a resend may nest the arrays.
             var results = body["TransactionResults"] as JArray;
-            return results == null ? new[] { body } : results.OfType<JObject>().SelectMany(Unwrap);
+            return results == null ? new[] { body } : results.OfType<JObject>();
         }
 
         private JObject FindLocationByKey(string locationKey)
