@@ -276,7 +276,19 @@ namespace Tests
         }
 
         [Fact]
-        public void DeviceRequests_ShowFormDisplayTextEchoSetTimeRebootAndPing()
+        public void Transactions_OnTwoDevicesAtOnce_EachReportsItsOwnFields()
+        {
+            Start();
+            Send(Tx("CreditSale", 5.09m, "ICT250"));
+            Assert.True(Until(() => Output.Contains("Amount Total: 5.09")), Output);
+            Thread.Sleep(1000); // the terminal waits for the card
+            Ask(Tx("CreditReturn", 3, "Emulator"));
+            Send(Command("CancelTransaction", "ICT250"));
+            Assert.Equal("CreditSale", (string)Reply()["ResultFields"]["TransactionType"]);
+        }
+
+        [Fact]
+        public void DeviceRequests_ShowFormDisplayTextEchoSetTimeRebootAndPing_AndAFailedResultWhenTheyThrow()
         {
             Start();
             var form = new { Title = "Tip?", Message = "Add a tip", Button1Text = "No", Button2Text = "10%", Button3Text = "15%" };
@@ -290,6 +302,13 @@ namespace Tests
             Assert.Equal("True True Successful device ping.", Says(Ask(Command("Ping", "ICT250"))));
             Assert.Equal("False False Unsuccessful device ping.", Says(Ask(Command("Ping", "Offline"))));
             Assert.Equal("Could not load device.", (string)Ask(Command("Reboot", "Unknown"))["ErrorMessage"]);
+
+            _location["LocationId"] = "LOC-GONE-" + _tag; // the cloud no longer has the controller's configuration
+            foreach (var type in new[] { "DisplayText", "ShowForm" })
+            {
+                var reply = Ask(Tx(type, 1, "S80"));
+                Assert.StartsWith("Result False False System.NullReferenceException", $"{reply["Action"]} {Says(reply)}");
+            }
         }
 
         [Theory]

@@ -1,5 +1,6 @@
 using Implementations;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
@@ -39,16 +40,24 @@ namespace DeviceManager
         private string _lastHeartbeatLogPath = $@"{SignalRLogDirectory}\LastHeartBeat.txt";
 
         private EasyIntegrator _ei;
+        private readonly ThreadLocal<EasyIntegrator> _requestEi = new ThreadLocal<EasyIntegrator>();
 
         public string LocationId { get; set; }
         public Logger Log { get; set; }
         public Configuration Configuration { get; set; }
+        /// <summary>
+        /// The integrator of the request that runs on this thread of its own (the devices report on it), else the last one made.
+        /// </summary>
         private EasyIntegrator Ei
         {
-            get { return _ei; }
+            get { return _requestEi.Value ?? _ei; }
             set
             {
                 _ei = value;
+                if (!Thread.CurrentThread.IsThreadPoolThread)
+                {
+                    _requestEi.Value = value;
+                }
                 if (CloseBatchService != null)
                 {
                     CloseBatchService.EasyIntegrator = _ei;
@@ -94,7 +103,7 @@ namespace DeviceManager
         private const string CloudSystem = "https://cloud-system.mivono.example";
         private const string CloudSandbox = "https://cloud-sandbox.mivono.example";
         private bool _controllerConnectionTestReceived = false;
-        private Dictionary<string, string> _computerIds = new Dictionary<string, string>();
+        private ConcurrentDictionary<string, string> _computerIds = new ConcurrentDictionary<string, string>();
         private string _cloudCustom = "";
         private string _tslCustom = "";
         private string _vtsCustom = "";
@@ -1075,6 +1084,7 @@ namespace DeviceManager
                                 }
                             });
                             _hub.Invoke("Send", from, failures);
+                            break;
                         }
                         Ping(request, from);
                         break;
@@ -1122,7 +1132,8 @@ namespace DeviceManager
             Ei.ConfigFields = new ConfigFields(Ei);
             Ei.CommunicationFields = new CommunicationFields(Ei)
             {
-                TranslogTest = request.TestMode
+                TranslogTest = request.TestMode,
+                InTestMode = request.TestMode
             };
             Device device = Configuration.Devices.FirstOrDefault(d => d.DeviceName.Equals(request.Data.DeviceName)) ?? Configuration.Devices.FirstOrDefault(d => d.IsDefault);
             IPax pax = DeviceFinder.GetDevice(device, request.Data.From, Ei) as IPax;
@@ -1170,7 +1181,8 @@ namespace DeviceManager
             Ei.ConfigFields = new ConfigFields(Ei);
             Ei.CommunicationFields = new CommunicationFields(Ei)
             {
-                TranslogTest = request.TestMode
+                TranslogTest = request.TestMode,
+                InTestMode = request.TestMode
             };
             Device device = Configuration.Devices.FirstOrDefault(d => d.DeviceName.Equals(request.Data.DeviceName)) ?? Configuration.Devices.FirstOrDefault(d => d.IsDefault);
             IRemoteDevice remoteDevice = DeviceFinder.GetDevice(device, request.Data.From, Ei);
@@ -1218,7 +1230,8 @@ namespace DeviceManager
             Ei.ConfigFields = new ConfigFields(Ei);
             Ei.CommunicationFields = new CommunicationFields(Ei)
             {
-                TranslogTest = request.TestMode
+                TranslogTest = request.TestMode,
+                InTestMode = request.TestMode
             };
             Device device = Configuration.Devices.FirstOrDefault(d => d.DeviceName.Equals(request.Data.DeviceName)) ?? Configuration.Devices.FirstOrDefault(d => d.IsDefault);
             IRemoteDevice remoteDevice = DeviceFinder.GetDevice(device, request.Data.From, Ei);
@@ -1333,7 +1346,7 @@ namespace DeviceManager
                     }
                 };
                 service.LogToTsl(failedResult.ResultFields, Guid.Empty, string.Empty, trans.DeviceName, transactionId, uniqueTransId, null, DateTime.UtcNow, string.Empty, GetComputerId(LocationId), false);
-                _hub.Invoke("Send", trans.From, failedResult);
+                _hub.Invoke("Send", trans.From, JsonConvert.SerializeObject(failedResult));
             }
         }
 
@@ -1399,7 +1412,10 @@ namespace DeviceManager
                 Ei.ResultsFields = new ResultsFields(Ei);
 
                 remoteDevice.ShowForm();
-                trans.FormFields.Result = Ei.FormFields.Result;
+                if (trans.FormFields != null)
+                {
+                    trans.FormFields.Result = Ei.FormFields.Result;
+                }
 
 
                 var response = new RemoteTransactionRequest()
@@ -1414,6 +1430,7 @@ namespace DeviceManager
             {
                 RemoteTransactionRequest failedResult = new RemoteTransactionRequest()
                 {
+                    Action = "Result",
                     Success = false,
                     ErrorMessage = exception.Message,
                     ResultFields = new ResultsFields()
@@ -1422,7 +1439,7 @@ namespace DeviceManager
                         ResultMessage = exception.ToString()
                     }
                 };
-                _hub.Invoke("Send", trans.From, failedResult);
+                _hub.Invoke("Send", trans.From, JsonConvert.SerializeObject(failedResult));
             }
         }
 
@@ -1689,7 +1706,7 @@ namespace DeviceManager
                     computerId = System.IO.File.ReadAllText(computerIdFile);
                     if (!string.IsNullOrEmpty(computerId))
                     {
-                        _computerIds.Add(locationId, computerId);
+                        _computerIds[locationId] = computerId;
                     }
                 }
                 catch (Exception ex)
