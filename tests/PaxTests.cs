@@ -1,5 +1,8 @@
 using System;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using HardwareLibrary;
 using Implementations;
 using PaxTerminal;
@@ -63,6 +66,27 @@ namespace Tests
             finally
             {
                 pad.Stop();
+            }
+        }
+
+        [Fact]
+        public void GetSignatureGivesUpOnAPadThatNeverAnswers()
+        {
+            int port = FreePort();
+            var silentPad = new TcpListener(IPAddress.Loopback, port);
+            silentPad.Start();
+            try
+            {
+                string signature = null;
+                var request = new Thread(() => signature = new PaxTcpCommunication().GetSignature("127.0.0.1", port.ToString()));
+                request.Start();
+
+                Assert.True(request.Join(TimeSpan.FromSeconds(120)));
+                Assert.Equal(string.Empty, signature);
+            }
+            finally
+            {
+                silentPad.Stop();
             }
         }
 

@@ -189,18 +189,19 @@ namespace ZalraVex.Mt30S
         {
             // GetSignature obtains its stream only here, so a subclass can override this method to
             // supply a different stream.
+            TcpClient client = new TcpClient();
             try
             {
-                TcpClient client = new TcpClient();
                 // Int32.Parse throws on a non-numeric or out-of-range port. Like a refused
-                // connection, this is logged and returns null, which GetSignature treats as no
-                // signature.
+                // connection, this is logged, the client is closed and null is returned, which
+                // GetSignature treats as no signature.
                 int tcpTempPort = Int32.Parse(tcpPort);
                 client.Connect(ip, tcpTempPort);
                 return client.GetStream();
             }
             catch (Exception e)
             {
+                client.Close();
                 MessageBus.Send(new LogMessage() { Text = string.Format("Error in PaxTcpCommunication.GetTcpStream: {0}", e.Message) });
                 return null;
             }
@@ -222,9 +223,12 @@ namespace ZalraVex.Mt30S
             {
                 Byte[] buffer = new Byte[1];
 
-                // The first Read blocks until at least one byte arrives, or returns 0 if the
-                // connection closes. The 3000 ms cap bounds only the loop after it.
+                // The first Read waits up to 3000 ms for a byte, or returns 0 if the connection
+                // closes; a pad that sends nothing in that time times it out into the catch, which
+                // counts as no ACK. The reply that follows an ACK is read with no time limit.
+                stream.ReadTimeout = timeout;
                 int i = stream.Read(buffer, 0, buffer.Length);
+                stream.ReadTimeout = Timeout.Infinite;
 
                 //Wait for all data to be coming.
                 while (stream.DataAvailable && currentLatency < timeout)

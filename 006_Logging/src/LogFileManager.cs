@@ -55,9 +55,9 @@ namespace Logging
                     int backupFileNumber = sortedLogNumbers[i];
                     if (File.Exists(string.Format("{0}.{1}", LogFilePath, backupFileNumber)))     // if the backup file exists
                     {
-                        // The test uses the list position, not the suffix, so with 60 backups the
-                        // two highest-ranked files (positions 61 and 62) are deleted.
-                        if (i > MaxBackupFileCount)     // is the number of the backup too big, get rid of it
+                        // The test uses the suffix, so with 60 backups .60 is deleted and the others
+                        // shift up to .2 to .60, which leaves room for the log itself as .1.
+                        if (backupFileNumber >= MaxBackupFileCount)     // is the number of the backup too big, get rid of it
                         {
                             File.Delete(string.Format("{0}.{1}", LogFilePath, backupFileNumber));
                         }
@@ -98,10 +98,10 @@ namespace Logging
                 if (fileInfo.Name.Length > LogFileName.Length)     // don't care about the base log file
                 {
                     int backupNumber;
-                    // Skips the name plus its dot separator. A suffix that does not parse yields
-                    // 0, which still enters the list.
-                    int.TryParse(fileInfo.Name.Remove(0, LogFileName.Length + 1), out backupNumber);
-                    backupNumbers.Add(backupNumber);
+                    // Skips the name plus its dot separator. A suffix that does not parse is not
+                    // a backup and stays out of the list.
+                    if (int.TryParse(fileInfo.Name.Remove(0, LogFileName.Length + 1), out backupNumber))
+                        backupNumbers.Add(backupNumber);
                 }
             }
 

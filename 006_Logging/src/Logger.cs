@@ -11,7 +11,7 @@ namespace Logging
 {
     public class Logger
     {
-        private static log4net.ILog _log;
+        private static log4net.ILog _log = LogManager.GetLogger("CloudHardware");
         public Action<string> MessageReceived;
 
         public Logger()
@@ -56,7 +56,7 @@ namespace Logging
             }
             catch (Exception ex)
             {
-                // Depends on Setup having already run, because _log is only assigned there.
+                // Goes to the CloudHardware log, which reaches the file once a Logger has run Setup.
                 _log.Info(string.Format("{0} - Version: {1} - Error writing to {2}: {3}", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff"), Assembly.GetExecutingAssembly().GetName().Version, fileName, ex));
             }
         }
