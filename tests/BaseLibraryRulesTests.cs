@@ -6,6 +6,7 @@ using HardwareLibrary;
 using Implementations;
 using Xunit;
 using ZalraVex.Interface;
+using static Tests.Helpers;
 
 namespace Tests
 {
@@ -28,11 +29,14 @@ namespace Tests
                 new[] { back.LicenseName, back.StoreName, back.MerchantNumber, back.StoreAddress1, back.StoreAddress2, back.CityStateZip, back.StorePhone, back.Footer1, back.Footer2, back.Footer3 });
         }
 
-        [Fact]
-        public void ExtData_ParsesTerminalExtraData()
+        [Theory]
+        [InlineData("en-US")]
+        [InlineData("de-DE")]
+        public void ExtData_ParsesTerminalExtraData(string culture)
         {
-            var data = ExtData.ParseExtData("<PLNameOnCard>DOE/JANE</PLNameOnCard><PLEntryMode>4</PLEntryMode><TipAmount>2.50</TipAmount>" +
-                "<CashBackAmout>10</CashBackAmout><AmountDue>1.25</AmountDue><CVM>6</CVM><AID>A0000000031010</AID><BatchNum>7</BatchNum>");
+            ExtData data = null;
+            InCulture(culture, () => data = ExtData.ParseExtData("<PLNameOnCard>DOE/JANE</PLNameOnCard><PLEntryMode>4</PLEntryMode><TipAmount>2.50</TipAmount>" +
+                "<CashBackAmout>10</CashBackAmout><AmountDue>1.25</AmountDue><CVM>6</CVM><AID>A0000000031010</AID><BatchNum>7</BatchNum>"));
             Assert.Equal(new object[] { "JANE DOE", 4, 2.50m, 10m, 1.25m, 6, "A0000000031010", "7" },
                 new object[] { data.BillingName, data.EntryMethod, data.TipAmount, data.CashBackAmount, data.AmountDue, data.CVM, data.AID, data.BatchNum });
         }

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -9,7 +10,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// What the test classes share: a free port, waiting for a condition, catching what a job sends on the message bus, cancelling a running request.
+    /// What the test classes share: a free port, waiting for a condition, running in a culture, catching what a job sends on the message bus, cancelling a running request.
     /// </summary>
     internal static class Helpers
     {
@@ -29,6 +30,23 @@ namespace Tests
         {
             for (var i = 0; i < seconds * 10 && !done(); i++) Thread.Sleep(100);
             return done();
+        }
+
+        /// <summary>
+        /// Runs the job with the thread's culture set to that one, then puts the old one back.
+        /// </summary>
+        internal static void InCulture(string culture, Action job)
+        {
+            var saved = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo(culture);
+            try
+            {
+                job();
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = saved;
+            }
         }
 
         /// <summary>

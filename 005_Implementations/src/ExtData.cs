@@ -2,6 +2,7 @@ namespace Implementations
 {
     using System;
     using System.Collections.Generic;
+    using System.Globalization;
     using System.Linq;
     using System.Xml;
 
@@ -73,14 +74,14 @@ namespace Implementations
             if (!string.IsNullOrWhiteSpace(root?.InnerText))
             {
                 // A present but non-numeric value makes int.Parse or decimal.Parse throw. Only
-                // blank values fall back to 0. Decimal parsing uses the current culture.
+                // blank values fall back to 0. Decimal parsing uses the invariant culture.
                 returnVal.EntryMethod = !string.IsNullOrWhiteSpace(GetElement(root, "PLEntryMode").InnerText) ? int.Parse(GetElement(root, "PLEntryMode").InnerText) : 0;
                 // The tag name "CashBackAmout" is matched exactly as written.
-                returnVal.CashBackAmount = !string.IsNullOrWhiteSpace(GetElement(root, "CashBackAmout").InnerText) ? decimal.Parse(GetElement(root, "CashBackAmout").InnerText) : 0;
-                returnVal.TipAmount = !string.IsNullOrWhiteSpace(GetElement(root, "TipAmount").InnerText) ? decimal.Parse(GetElement(root, "TipAmount").InnerText) : 0;
-                returnVal.AmountDue = !string.IsNullOrWhiteSpace(GetElement(root, "AmountDue").InnerText) ? decimal.Parse(GetElement(root, "AmountDue").InnerText) : 0;
-                returnVal.MerchantFee = !string.IsNullOrWhiteSpace(GetElement(root, "MerchantFee").InnerText) ? decimal.Parse(GetElement(root, "MerchantFee").InnerText) : 0;
-                returnVal.TaxAmount = !string.IsNullOrWhiteSpace(GetElement(root, "TaxAmount").InnerText) ? decimal.Parse(GetElement(root, "TaxAmount").InnerText) : 0;
+                returnVal.CashBackAmount = !string.IsNullOrWhiteSpace(GetElement(root, "CashBackAmout").InnerText) ? decimal.Parse(GetElement(root, "CashBackAmout").InnerText, CultureInfo.InvariantCulture) : 0;
+                returnVal.TipAmount = !string.IsNullOrWhiteSpace(GetElement(root, "TipAmount").InnerText) ? decimal.Parse(GetElement(root, "TipAmount").InnerText, CultureInfo.InvariantCulture) : 0;
+                returnVal.AmountDue = !string.IsNullOrWhiteSpace(GetElement(root, "AmountDue").InnerText) ? decimal.Parse(GetElement(root, "AmountDue").InnerText, CultureInfo.InvariantCulture) : 0;
+                returnVal.MerchantFee = !string.IsNullOrWhiteSpace(GetElement(root, "MerchantFee").InnerText) ? decimal.Parse(GetElement(root, "MerchantFee").InnerText, CultureInfo.InvariantCulture) : 0;
+                returnVal.TaxAmount = !string.IsNullOrWhiteSpace(GetElement(root, "TaxAmount").InnerText) ? decimal.Parse(GetElement(root, "TaxAmount").InnerText, CultureInfo.InvariantCulture) : 0;
                 var parsedValue = 0;
                 // ProgramType uses TryParse, so bad text gives 0 instead of throwing.
                 var TryParseResult = int.TryParse(GetElement(root, "ProgramType").InnerText, out parsedValue);

@@ -222,8 +222,7 @@ namespace Implementations
 
             if (!string.IsNullOrEmpty(signature))
             {
-                Bitmap displaySignature = PaxDraw(signature);
-
+                using (Bitmap displaySignature = PaxDraw(signature))
                 using (var imageStream = new MemoryStream())
                 {
                     displaySignature.Save(imageStream, ImageFormat.Png);
@@ -298,6 +297,7 @@ namespace Implementations
                 }
             }
 
+            myGraphics.Dispose();
             return bitmap;
         }
 
