@@ -2,9 +2,12 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Threading;
+using System.Threading.Tasks;
 using Cloud;
 using HardwareLibrary;
 using Implementations;
+using Messaging.Messages;
 using ZalraVex.Interface;
 using Xunit;
 using static Tests.Helpers;
@@ -79,8 +82,8 @@ namespace Tests
             return ei;
         }
 
-        static string LogResult(EasyIntegrator ei) =>
-            new ServiceLayer().LogToTsl((ResultsFields)ei.ResultsFields, Guid.NewGuid(), "SN-1", "Emulator", Guid.NewGuid(), null, ei.TransFields, DateTime.UtcNow, null, "CID-1", false);
+        static string LogResult(EasyIntegrator ei, ServiceLayer layer = null) =>
+            (layer ?? new ServiceLayer()).LogToTsl((ResultsFields)ei.ResultsFields, Guid.NewGuid(), "SN-1", "Emulator", Guid.NewGuid(), null, ei.TransFields, DateTime.UtcNow, null, "CID-1", false);
 
         static string MissingFile(string folder) => Path.Combine(folder, $"{DateTime.Now:yyyy-M-dd}MissingTransactionResult.txt");
 
@@ -114,17 +117,56 @@ namespace Tests
             Assert.Null(new ServiceLayer().GetTransaction("REF-none"));
         }
 
-        [Fact]
-        public void ServiceLayer_LogToTslStoresAResultItCannotSend_AndALaterCallResendsAndRemovesIt()
+        [Theory]
+        [InlineData("en-US")]
+        [InlineData("de-DE")]
+        public void ServiceLayer_LogToTslStoresAResultItCannotSend_LaterCallsResendItOnceAndRemoveIt_AnUnreadableFileIsKept(string culture)
         {
             var tag = Tag();
             var file = MissingFile(Logging.Logger.GetLogPath());
+            var unreadable = Path.Combine(Logging.Logger.GetLogPath(), tag + "MissingTransactionResult.txt");
             PointAt($"http://localhost:{FreePort()}");
-            var localId = LogResult(NewEi(tag));
+            string localId = null;
+            InCulture(culture, () => localId = LogResult(NewEi(tag)));
             Assert.Contains(localId, File.ReadAllText(file));
+            File.WriteAllText(unreadable, "short");
             PointAt(_cloudUrl);
-            LogResult(NewEi(Tag()));
+            Parallel.For(0, 4, i => LogResult(NewEi(Tag())));
             Assert.True(Until(() => !File.Exists(file) && Holds(localId), 10));
+            Thread.Sleep(1000);
+            lock (_server.Results) Assert.Single(_server.Results, r => r.ToString().Contains(localId));
+            Assert.True(File.Exists(unreadable));
+            File.Delete(unreadable);
+        }
+
+        [Fact]
+        public void ServiceLayer_RetriesARefusedResult_AndAFailureAfterASuccessWaitsAFreshDelay()
+        {
+            var layer = new ServiceLayer();
+            var failures = 0;
+            _server.RefuseTransactions = true;
+            // The first call is refused twice and taken on its third try; the second is refused once, then taken.
+            var last = Heard<LogMessage>(() => { LogResult(NewEi(Tag()), layer); _server.RefuseTransactions = true; LogResult(NewEi(Tag()), layer); }, m =>
+            {
+                if (!m.Text.StartsWith("Failed to send transaction results. Resending")) return false;
+                _server.RefuseTransactions = ++failures < 2;
+                return true;
+            });
+            Assert.Equal(3, failures);
+            Assert.Matches("Resending in [12] seconds. Attempt number 1$", last.Text);
+        }
+
+        [Fact]
+        public void ServiceClient_PostReleasesAnAnswerItDoesNotRead()
+        {
+            var port = FreePort();
+            using (var listener = new HttpListener { Prefixes = { $"http://localhost:{port}/" } })
+            {
+                listener.Start();
+                Task.Run(() => { while (true) { var context = listener.GetContext(); context.Response.StatusCode = 201; context.Response.Close(new byte[] { 123, 125 }, false); } });
+                var posts = Task.Run(() => { for (var i = 0; i < 4; i++) new ServiceClient { BaseUrl = $"http://localhost:{port}" }.Post<HttpResult>(new { }, "Result"); });
+                Assert.True(posts.Wait(10000));
+            }
         }
 
         [Fact]
@@ -151,7 +193,7 @@ namespace Tests
         public void ServiceLayer_GetsAutoCloseBatchSettingsInLocalTime_NullForAnUnknownLocation()
         {
             var settings = new ServiceLayer().GetAutoCloseBatchSettings(1001);
-            var offset = TimeSpan.FromHours(TimeZoneInfo.Local.GetUtcOffset(DateTime.UtcNow).Hours);
+            var offset = TimeZoneInfo.Local.GetUtcOffset(DateTime.UtcNow);
             Assert.Equal(new object[] { true, new DateTime(2000, 1, 1, 2, 0, 0) + offset, new DateTime(2000, 1, 1, 4, 0, 0) + offset, 15 },
                 new object[] { settings.CloseBatchActive, settings.BatchStartTime, settings.BatchEndTime, settings.BatchRetryInterval });
             Assert.Null(new ServiceLayer().GetAutoCloseBatchSettings(9999));

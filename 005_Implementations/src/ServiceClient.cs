@@ -37,9 +37,10 @@ namespace Implementations
                 reader.Write(jsonString);
                 reader.Flush();
                 reader.Close();
-                // The response object is never disposed here.
-                var response = (HttpWebResponse)webRequest.GetResponse();
-                return response.StatusCode == HttpStatusCode.OK || response.StatusCode == HttpStatusCode.Accepted ? GetResult<T>(response) : default(T);
+                using (var response = (HttpWebResponse)webRequest.GetResponse())
+                {
+                    return response.StatusCode == HttpStatusCode.OK || response.StatusCode == HttpStatusCode.Accepted ? GetResult<T>(response) : default(T);
+                }
             }
         }
 

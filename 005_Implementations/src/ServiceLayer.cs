@@ -10,6 +10,7 @@ using ZalraVex.Interface;
 using Messaging.Messages;
 using Messaging;
 using System.Threading;
+using System.Globalization;
 
 namespace Implementations
 {
@@ -19,8 +20,11 @@ namespace Implementations
 
         private const int MAX_RETRY_COUNT = 5;
         private const string ApiKey = "YOUR_API_KEY";
-        private int _retryCount;
-        private int _timeoutLength;
+        [ThreadStatic]
+        private static int _retryCount;
+        [ThreadStatic]
+        private static int _timeoutLength;
+        private static readonly object MissingTransactionLock = new object();
 
         #region Cloud
 
@@ -234,8 +238,9 @@ namespace Implementations
                                 transId = LogMissingTransaction(remoteTransResult);
                             }
 
-                            //Reset the count when we've successfully logged the result
+                            //Reset the count and the delay when we've successfully logged the result
                             _retryCount = 0;
+                            _timeoutLength = 0;
 
                             return transId;
                         }
@@ -247,16 +252,17 @@ namespace Implementations
             }
             catch (Exception)
             {
-                //re-set the count when logging missing transactions
+                //re-set the count and the delay when logging missing transactions
                 _retryCount = 0;
+                _timeoutLength = 0;
                 return LogMissingTransaction(remoteTransResult);
             }
             finally
             {
                 // Runs after every LogToTsl call, including each nested retry, so each attempt
-                // starts its own background thread that resends stored results. Several threads
-                // can read and post the same files at once.
-                var missingTransactionThread = new Thread(SendMissingTransactionLogs)
+                // starts its own background thread that resends stored results. The threads take
+                // turns, so no two read, post and delete the same files at once.
+                var missingTransactionThread = new Thread(() => { lock (MissingTransactionLock) SendMissingTransactionLogs(); })
                 {
                     IsBackground = true
                 };
@@ -272,8 +278,8 @@ namespace Implementations
         /// <returns>If successful: returns the transaction ID</returns>
         private string TryResendResult(RemoteTransactionResult remoteTransResult)
         {
-            // _retryCount and _timeoutLength are instance fields shared across calls, so
-            // concurrent LogToTsl calls on one instance share one retry budget. The delay grows
+            // _retryCount and _timeoutLength are kept per thread, so a call and its retries, which
+            // run on the caller's thread, have their own retry budget. The delay grows
             // cumulatively: each attempt adds 1 or 2 seconds (Next(1, 3) excludes 3), so five
             // retries wait between 1+2+3+4+5 = 15 and 2+4+6+8+10 = 30 seconds in total.
             if (_retryCount < MAX_RETRY_COUNT)
@@ -294,8 +300,6 @@ namespace Implementations
 
             //reset the count
             _retryCount = 0;
-            // _timeoutLength is reset only here. A success resets _retryCount but not
-            // _timeoutLength, so the next failure's delay starts from the old total.
             _timeoutLength = 0;
             return LogMissingTransaction(remoteTransResult);
         }
@@ -316,6 +320,7 @@ namespace Implementations
                     return true;
                 }
 
+                response.Close();
                 return false;
             }
             catch(Exception)
@@ -330,10 +335,10 @@ namespace Implementations
         private string LogMissingTransaction(RemoteTransactionResult remoteTransResult)
         {
             MessageBus.Send(new LogMessage { Text = "Failed to send transaction results. Logging the missing transaction to send at a later time." });
-            // The 12-hour "hh:mm:ss tt" format gives a fixed 11-character time for the invariant
-            // culture, which SendMissingTransactionLogs relies on when it strips the prefix at
+            // The 12-hour "hh:mm:ss tt" format in the invariant culture gives a fixed 11-character
+            // time, which SendMissingTransactionLogs relies on when it strips the prefix at
             // index 14.
-            var fullResult = DateTime.Now.ToString("hh:mm:ss tt");
+            var fullResult = DateTime.Now.ToString("hh:mm:ss tt", CultureInfo.InvariantCulture);
             var currentDate = DateTime.Now.ToString("yyyy-M-dd");
             var jsonSerialiser = new JavaScriptSerializer();
 
@@ -348,7 +353,10 @@ namespace Implementations
             // One file per local day, e.g. "2024-3-05MissingTransactionResult.txt";
             // GetMissingTransactionLogs matches any file ending with
             // "MissingTransactionResult.txt".
-            Logger.AdhocLog(string.Format("{0}MissingTransactionResult.txt", currentDate), string.Format("{0} - {1}{2}", fullResult, json, Environment.NewLine));
+            lock (MissingTransactionLock)
+            {
+                Logger.AdhocLog(string.Format("{0}MissingTransactionResult.txt", currentDate), string.Format("{0} - {1}{2}", fullResult, json, Environment.NewLine));
+            }
             
             return remoteTransResult.ExternalTransactionID;
         }
@@ -372,19 +380,20 @@ namespace Implementations
                 !missingTransactionDef.Any()) return;
 
             var txResults = new List<string>();
-            foreach (var file in missingTransactionDef)
+            foreach (var file in missingTransactionDef.ToList())
             {
                 try
                 {
                     // Each stored line starts with the 14-character timestamp prefix written by
                     // LogMissingTransaction ("hh:mm:ss tt" plus " - ", e.g. "03:15:42 PM - ");
                     // Substring(14) strips it so only the JSON object remains. A line shorter than
-                    // 14 characters throws and the whole file is skipped.
+                    // 14 characters throws and the whole file is skipped and kept.
                     txResults.AddRange(File.ReadAllLines(file).Select(l => l.Substring(14)));
                 }
                 catch (Exception ex)
                 {
                     MessageBus.Send(new LogMessage { Text = string.Format("Error reading 'missing transcation' file: {0}", ex) });
+                    missingTransactionDef.Remove(file);
                 }
             }
 
@@ -424,10 +433,9 @@ namespace Implementations
                         {
                             MessageBus.Send(new LogMessage { Text = "Missing transactions successfully sent" });
 
-                            // Deletion covers every file found at the start, including ones whose
-                            // read failed above, so their lines are never resent. Files are
-                            // deleted only when the body reports success with status 201; any
-                            // other response leaves them for the next attempt.
+                            // Deletion covers every file read above; a file whose read failed is
+                            // kept. Files are deleted only when the body reports success with
+                            // status 201; any other response leaves them for the next attempt.
                             foreach (var missingTransactionLog in missingTransactionDef)
                             {
                                 File.Delete(missingTransactionLog);
@@ -582,12 +590,11 @@ namespace Implementations
                 // A null Result throws here and is reported as null by the catch block.
                 if (result.Result.CloseBatchActive)
                 {
-                    // Shifts the server's batch window times by whole hours of the local UTC
-                    // offset, e.g. 02:00 becomes 21:00 at UTC-5 (TimeSpan arithmetic can cross
-                    // zero). Fractional offsets lose their minutes.
-                    var localOffset = TimeZoneInfo.Local.GetUtcOffset(DateTime.UtcNow).Hours;
-                    result.Result.BatchEndTime = result.Result.BatchEndTime + new TimeSpan(localOffset, 0, 0);
-                    result.Result.BatchStartTime = result.Result.BatchStartTime + new TimeSpan(localOffset, 0, 0);
+                    // Shifts the server's batch window times by the local UTC offset, e.g. 02:00
+                    // becomes 21:00 at UTC-5 (TimeSpan arithmetic can cross zero).
+                    var localOffset = TimeZoneInfo.Local.GetUtcOffset(DateTime.UtcNow);
+                    result.Result.BatchEndTime = result.Result.BatchEndTime + localOffset;
+                    result.Result.BatchStartTime = result.Result.BatchStartTime + localOffset;
                 }
                 return result.Result;
             }
