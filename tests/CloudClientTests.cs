@@ -1,5 +1,4 @@
 using System;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -237,14 +236,11 @@ namespace Tests
             tsl.BeginTransaction();
             Assert.True(Until(() => tsl.ExternalTransactionId != null, 10));
             lock (_server.Begun) Assert.DoesNotContain(_server.Begun, b => (string)b["ExternalTransactionId"] == tsl.ExternalTransactionId);
-            var callers = Thread.CurrentThread.CurrentCulture;
-            Thread.CurrentThread.CurrentCulture = new CultureInfo(culture);
-            try
+            InCulture(culture, () =>
             {
                 if (recovered) tsl.SendRecoveredTransaction();
                 else tsl.SendData();
-            }
-            finally { Thread.CurrentThread.CurrentCulture = callers; }
+            });
             Assert.True(Until(() => File.Exists(file) && File.ReadAllText(file).Contains("PROC-" + tag), 10));
             Assert.False(Holds("PROC-" + tag));
             _server.RefuseTransactions = false;
