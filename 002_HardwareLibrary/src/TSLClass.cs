@@ -154,6 +154,11 @@ namespace HardwareLibrary
             // shutdown is neither sent nor saved.
             new Thread(() =>
             {
+                // Date and time are taken before the request so that both failure paths save the
+                // line under the same file name and prefix.
+                DateTime date = System.DateTime.Now;
+                string timeNow = date.ToString("hh:mm:ss tt", CultureInfo.InvariantCulture);
+                string dateNow = date.ToString("yyyy-M-dd");
                 try
                 {
                     ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
@@ -189,9 +194,6 @@ namespace HardwareLibrary
                                 {
                                     Text = $"TSL ERROR - Could not send transaction to TSL."
                                 });
-                                DateTime date = System.DateTime.Now;
-                                string timeNow = date.ToString("hh:mm:ss tt", CultureInfo.InvariantCulture);
-                                string dateNow = date.ToString("yyyy-M-dd");
                                 // Saved results go to a file whose name starts with the date, and
                                 // one line is added per failed send; SendMissingTransactionLogs
                                 // strips the 14-character time prefix again when it reads these
@@ -208,7 +210,7 @@ namespace HardwareLibrary
                         Text = $"Exception in TSLClass.sendData : {ex.Message}"
                     });
                     // A result the TSL could not be reached with is saved like a refused one.
-                    Log.AdhocLog($"{DateTime.Now:yyyy-M-dd}MissingTransactionResult.txt", $"{DateTime.Now.ToString("hh:mm:ss tt", CultureInfo.InvariantCulture)} - {dataToSend}{Environment.NewLine}");
+                    Log.AdhocLog($"{dateNow}MissingTransactionResult.txt", $"{timeNow} - {dataToSend}{Environment.NewLine}");
                 }
                 finally
                 {
