@@ -78,7 +78,7 @@ namespace Tests
             get
             {
                 var bin = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/'));
-                return Path.Combine(bin.Parent.Parent.Parent.Parent.FullName, "004_DeviceManager", "bin", bin.Parent.Name, bin.Name, "DeviceManager.exe");
+                return Path.Combine(bin.Parent.Parent.Parent.Parent.FullName, "DeviceManager", "bin", bin.Parent.Name, bin.Name, "DeviceManager.exe");
             }
         }
 
