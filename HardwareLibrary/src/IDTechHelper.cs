@@ -36,8 +36,7 @@ namespace HardwareLibrary
         }
         internal static int getFromHex(string hex)
         {
-            var r = int.Parse(hex, System.Globalization.NumberStyles.HexNumber);
-            return r;
+            return int.Parse(hex, System.Globalization.NumberStyles.HexNumber);
         }
         /// <summary>
         /// XOR of every character from index 1 onward, so the first character is left out. The
@@ -46,8 +45,7 @@ namespace HardwareLibrary
         internal static byte lrc(string s)
         {
             byte chk = 0;
-            int lenK = s.Length;
-            for (int i = 1; i < lenK; i++)
+            for (int i = 1; i < s.Length; i++)
             {
                 var ch = s[i];
                 chk = (byte)(chk ^ ch);
@@ -81,8 +79,7 @@ namespace HardwareLibrary
         public static byte calculateCheckSum(string ascii)
         {
             byte CS = 0x00;
-            string sValue = ascii;
-            foreach (var c in sValue)
+            foreach (var c in ascii)
             {
                 CS = (byte)(CS + c);
             }

@@ -224,7 +224,7 @@ namespace HardwareLibrary
 
             // this is the entire log filename which we add additional attributes to
             var fileName = string.Format("{0}\\{1}Cip{2}Ei.log",
-                _path, DateTime.Now.ToString(DateTime.Now.ToString("yyyy-M-dd")), _mySessionId);
+                _path, DateTime.Now.ToString("yyyy-M-dd"), _mySessionId);
 
             // We create our own appender because we need to stipulate that it's
             // a file appender, which requires quite a bit of code.
@@ -475,15 +475,13 @@ namespace HardwareLibrary
                 // masking, so it can still contain an unmasked account number.
                 LastException = st;
 
-                var isASuspectedAccount = StaticMethods.IsASuspectedAccount(st);
-
-                if (isASuspectedAccount)
+                if (StaticMethods.IsASuspectedAccount(st))
                 {
                     StaticMethods.SmartMask(ref st);
                 }
                 //Build the dept child portion StackTrace
-                var st2 = new StackTrace();
-                var methodCalls = st2.GetFrames();
+                var stackTrace = new StackTrace();
+                var methodCalls = stackTrace.GetFrames();
                 var stackTraceString = "";
                 // For example, depth 2 skips this method and the log overload that called it, so
                 // the trace starts at the caller.

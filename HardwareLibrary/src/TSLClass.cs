@@ -639,8 +639,8 @@ namespace HardwareLibrary
                     {
                         // The absolute value of the local offset's whole hours is sent, so the
                         // sign is lost: UTC-5 and UTC+5 both send 5.
-                        TimeSpan spanish = TimeZoneInfo.Local.GetUtcOffset(DateTime.UtcNow);
-                        int offset = Math.Abs(spanish.Hours);
+                        TimeSpan utcOffset = TimeZoneInfo.Local.GetUtcOffset(DateTime.UtcNow);
+                        int offset = Math.Abs(utcOffset.Hours);
                         url = $"{url}?startDate={HttpUtility.UrlEncode(_easyIntegrator.TransFields.fromDate)}&endDate={HttpUtility.UrlEncode(_easyIntegrator.TransFields.toDate)}&format={_easyIntegrator.TransFields.Format}&TimeZoneOffset={offset}";
                     }
                     else

@@ -40,7 +40,6 @@ namespace HardwareLibrary
         static bool _showDialog = true;
         public bool showDialog { get { return _showDialog; } set { _showDialog = value; } }
 
-        static int _signatureReduction = 60;
         public int SignatureReduction { get { return m_SignatureReduction; } set { m_SignatureReduction = value; } }
 
         static int m_SignatureReduction = 60;
@@ -375,8 +374,7 @@ namespace HardwareLibrary
                     if(signature.StartsWith(RBADEVICEPRESIG))
                     {
                         signature = Encoding.UTF8.GetString(Convert.FromBase64String(signature.Substring(RBADEVICEPRESIG.Length)));
-                        var ingenico = Encoding.ASCII.GetBytes(signature);
-                        IngenicoSignature.Load(ingenico, signature.Length);
+                        IngenicoSignature.Load(Encoding.ASCII.GetBytes(signature), signature.Length);
                         return IngenicoSignature.Draw();
                     }
 
@@ -432,9 +430,9 @@ namespace HardwareLibrary
 
         private static Bitmap IngenicoDraw()
         {
-            Bitmap _bitmap = new Bitmap(PictureBoxWidth, PictureBoxHeight, PixelFormat.Format24bppRgb);
+            Bitmap bitmap = new Bitmap(PictureBoxWidth, PictureBoxHeight, PixelFormat.Format24bppRgb);
 
-            using (Graphics g = Graphics.FromImage(_bitmap))
+            using (Graphics g = Graphics.FromImage(bitmap))
             {
                 g.Clear(Color.White);
 
@@ -448,24 +446,24 @@ namespace HardwareLibrary
                         // Y is flipped because device Y grows upward, while bitmap Y grows
                         // downward.
                         previousY = PictureBoxHeight - ScaleY(y[1]);
-                        for (int numPoints = 2; numPoints < _numPoints; numPoints++)
+                        for (int i = 2; i < _numPoints; i++)
                         {
-                            if (x[numPoints] == -11 && y[numPoints] == -11)
+                            if (x[i] == -11 && y[i] == -11)
                             {
                                 // This check is always true inside the loop. A marker in the last
                                 // slot reads x[_numPoints], which is the zero-filled slot kept in
                                 // the array for this purpose.
-                                if (numPoints < _numPoints)
+                                if (i < _numPoints)
                                 {
-                                    previousX = ScaleX(x[numPoints + 1]);
-                                    previousY = PictureBoxHeight - ScaleY(y[numPoints + 1]);
+                                    previousX = ScaleX(x[i + 1]);
+                                    previousY = PictureBoxHeight - ScaleY(y[i + 1]);
                                 }
                             }
                             else
                             {
-                                g.DrawLine(pen, previousX, previousY, ScaleX(x[numPoints]), PictureBoxHeight - ScaleY(y[numPoints]));
-                                previousX = ScaleX(x[numPoints]);
-                                previousY = PictureBoxHeight - ScaleY(y[numPoints]);
+                                g.DrawLine(pen, previousX, previousY, ScaleX(x[i]), PictureBoxHeight - ScaleY(y[i]));
+                                previousX = ScaleX(x[i]);
+                                previousY = PictureBoxHeight - ScaleY(y[i]);
                             }
                         }
 
@@ -476,18 +474,18 @@ namespace HardwareLibrary
                 }
             }
 
-            return _bitmap;
+            return bitmap;
         }
         #endregion
 
         #region Magtek
         private static Bitmap MagtekDraw(string signature)
         {
-            Bitmap _bitmap = new Bitmap(PictureBoxWidth, PictureBoxHeight);
+            Bitmap bitmap = new Bitmap(PictureBoxWidth, PictureBoxHeight);
 
             var signatureBytes = Convert.FromBase64String(signature);
 
-            using (Graphics g = Graphics.FromImage(_bitmap))
+            using (Graphics g = Graphics.FromImage(bitmap))
             {
                 // Drawing is scaled by 1.6, so device coordinates up to about 320 by 129 fit the 512
                 // by 207 bitmap.
@@ -500,9 +498,9 @@ namespace HardwareLibrary
                     // into or out of it. An odd byte count makes the last pair read past the end of
                     // the array.
                     Point prior = new Point(signatureBytes[0], signatureBytes[1]);
-                    for (int numPoints = 2; numPoints < signatureBytes.Length; numPoints += 2)
+                    for (int i = 2; i < signatureBytes.Length; i += 2)
                     {
-                        Point current = new Point(signatureBytes[numPoints], signatureBytes[numPoints + 1]);
+                        Point current = new Point(signatureBytes[i], signatureBytes[i + 1]);
                         if (current.Y != 255 && prior.Y != 255)
                         {
                             g.DrawLine(pen, prior, current);
@@ -511,7 +509,7 @@ namespace HardwareLibrary
                     }
                 }
             }
-            return _bitmap;
+            return bitmap;
         }
         #endregion
 
@@ -589,9 +587,9 @@ namespace HardwareLibrary
                 arrOriginalBytes.AddRange(s.Split(','));
             }
 
-            Bitmap _bitmap = new Bitmap(PictureBoxWidth, PictureBoxHeight);
+            Bitmap bitmap = new Bitmap(PictureBoxWidth, PictureBoxHeight);
 
-            using (Graphics g = Graphics.FromImage(_bitmap))
+            using (Graphics g = Graphics.FromImage(bitmap))
             {
                 g.ScaleTransform(PCL_SHOW_SCALE, PCL_SHOW_SCALE);
                 g.Clear(Color.White);
@@ -599,24 +597,24 @@ namespace HardwareLibrary
                 using (Pen pen = new Pen(Color.Black, 1.5f))
                 {
                     Point prior = new Point((int)Math.Round(int.Parse(arrOriginalBytes[0])*mtXMultiplier, MidpointRounding.AwayFromZero), int.Parse(arrOriginalBytes[1]));
-                    for (int numPoints = 2; numPoints < arrOriginalBytes.Count; numPoints += 2)
+                    for (int i = 2; i < arrOriginalBytes.Count; i += 2)
                     {
                         // After a 65535 pen-up marker, the next pair is skipped as well.
                         if (prior.X == 65535 || prior.Y == 65535)
                         { 
-                            numPoints += 2;
+                            i += 2;
                         }
-                        if (numPoints >= arrOriginalBytes.Count)
+                        if (i >= arrOriginalBytes.Count)
                         {
                             continue;
                         }
-                        if (arrOriginalBytes[numPoints] == "~" || numPoints + 1 >= arrOriginalBytes.Count || arrOriginalBytes[numPoints + 1] == "~")
+                        if (arrOriginalBytes[i] == "~" || i + 1 >= arrOriginalBytes.Count || arrOriginalBytes[i + 1] == "~")
                         { 
                             continue;
                         }
 
 
-                        Point current = new Point((int)Math.Round(int.Parse(arrOriginalBytes[numPoints])*mtXMultiplier, MidpointRounding.AwayFromZero), int.Parse(arrOriginalBytes[numPoints+1]));
+                        Point current = new Point((int)Math.Round(int.Parse(arrOriginalBytes[i])*mtXMultiplier, MidpointRounding.AwayFromZero), int.Parse(arrOriginalBytes[i+1]));
 
                         // A zero or 65535 in either point suppresses the line, yet prior still
                         // advances to current.
@@ -628,7 +626,7 @@ namespace HardwareLibrary
                     }
                 }
             }
-            return _bitmap;
+            return bitmap;
         }
 
         public static bool SaveSignatureAsPCL(string signature, string fileName)
@@ -677,8 +675,7 @@ namespace HardwareLibrary
 
         private static void WriteString(BinaryWriter bw, string s)
         {
-            var charArray = s.ToCharArray();
-            foreach (var character in charArray)
+            foreach (var character in s.ToCharArray())
             {
                 // BinaryWriter.Write(char) uses the writer's default UTF-8 encoding, so the ASCII
                 // escape codes come out as single bytes.
