@@ -31,7 +31,7 @@ namespace Implementations
             }
 
             // MerchantId, Route, timing and token flags are not copied into the result.
-            var x = new ResultsFields(easyIntegrator)
+            var resultsFields = new ResultsFields(easyIntegrator)
             {
                 AmountProcessed = this.AmountProcessed,
                 ResultStatus = this.ResultStatus,
@@ -73,15 +73,15 @@ namespace Implementations
                 MaskedAccount = this.MaskedAccount
             };
             // These repeat values already set in the initializer above.
-            x.AID = this.AID;
-            x.TVR = this.TVR;
-            x.TSI = this.TSI;
-            x.ARC = this.ARC;
-            x.IAD = this.IAD;
-            x.EMVOfflineData = this.EMVOfflineData;
-            x.CardHolderVerificationMethod = this.CardHolderVerificationMethod;
+            resultsFields.AID = this.AID;
+            resultsFields.TVR = this.TVR;
+            resultsFields.TSI = this.TSI;
+            resultsFields.ARC = this.ARC;
+            resultsFields.IAD = this.IAD;
+            resultsFields.EMVOfflineData = this.EMVOfflineData;
+            resultsFields.CardHolderVerificationMethod = this.CardHolderVerificationMethod;
 
-            return x;
+            return resultsFields;
         }
 
         public void SetEmvFields()

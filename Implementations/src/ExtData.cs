@@ -84,8 +84,7 @@ namespace Implementations
                 returnVal.TaxAmount = !string.IsNullOrWhiteSpace(GetElement(root, "TaxAmount").InnerText) ? decimal.Parse(GetElement(root, "TaxAmount").InnerText, CultureInfo.InvariantCulture) : 0;
                 var parsedValue = 0;
                 // ProgramType uses TryParse, so bad text gives 0 instead of throwing.
-                var TryParseResult = int.TryParse(GetElement(root, "ProgramType").InnerText, out parsedValue);
-                returnVal.ProgramType = TryParseResult ? parsedValue : 0;
+                returnVal.ProgramType = int.TryParse(GetElement(root, "ProgramType").InnerText, out parsedValue) ? parsedValue : 0;
                 // A "/"-separated name, e.g. "SMITH/JOHN", becomes "JOHN SMITH" below. Parts after
                 // the second are dropped.
                 nameOnCardParts = GetElement(root, "PLNameOnCard").InnerText.Split('/').ToList();
@@ -104,8 +103,7 @@ namespace Implementations
                 returnVal.SignatureStatusNum = GetElement(root, "SignStatusNum").InnerText;
                 var parsedCvm = 0;
                 // A missing or non-numeric CVM gives -1, which tells it apart from a real 0.
-                var cvmTryParseResult = int.TryParse(GetElement(root, "CVM").InnerText, out parsedCvm);
-                returnVal.CVM = cvmTryParseResult ? parsedCvm : -1;
+                returnVal.CVM = int.TryParse(GetElement(root, "CVM").InnerText, out parsedCvm) ? parsedCvm : -1;
                 returnVal.BatchNum = GetElement(root, "BatchNum").InnerText;
             }
 

@@ -32,11 +32,11 @@ namespace Implementations
 
             // Closing the writer closes the request stream, which must happen before GetResponse
             // can send the body.
-            using (var reader = new StreamWriter(webRequest.GetRequestStream()))
+            using (var streamWriter = new StreamWriter(webRequest.GetRequestStream()))
             {
-                reader.Write(jsonString);
-                reader.Flush();
-                reader.Close();
+                streamWriter.Write(jsonString);
+                streamWriter.Flush();
+                streamWriter.Close();
                 using (var response = (HttpWebResponse)webRequest.GetResponse())
                 {
                     return response.StatusCode == HttpStatusCode.OK || response.StatusCode == HttpStatusCode.Accepted ? GetResult<T>(response) : default(T);

@@ -228,9 +228,9 @@ namespace Implementations
                         using (var streamReader = new StreamReader(response.GetResponseStream()))
                         {
                             var result = streamReader.ReadToEnd();
-                            var transRef = new JavaScriptSerializer().Deserialize<LogToTslResults>(result);
+                            var logResult = new JavaScriptSerializer().Deserialize<LogToTslResults>(result);
 
-                            var transId = transRef.Result;
+                            var transId = logResult.Result;
                             // An empty ID from a created (201) response is treated as a failed
                             // log, and the result is stored locally for resending.
                             if (string.IsNullOrWhiteSpace(transId))
@@ -288,8 +288,8 @@ namespace Implementations
 
                 // Seeded from the current millisecond (0-999), so calls within the same
                 // millisecond produce the same increment.
-                var randomNumber = new Random(Convert.ToInt32(DateTime.Now.TimeOfDay.Milliseconds));
-                _timeoutLength += randomNumber.Next(1, 3)*1000;
+                var random = new Random(DateTime.Now.TimeOfDay.Milliseconds);
+                _timeoutLength += random.Next(1, 3)*1000;
 
                 MessageBus.Send(new LogMessage { Text = string.Format("Failed to send transaction results. Resending in {0} seconds. Attempt number {1}", _timeoutLength / 1000, _retryCount) });
                 Thread.Sleep(_timeoutLength);
@@ -338,7 +338,7 @@ namespace Implementations
             // The 12-hour "hh:mm:ss tt" format in the invariant culture gives a fixed 11-character
             // time, which SendMissingTransactionLogs relies on when it strips the prefix at
             // index 14.
-            var fullResult = DateTime.Now.ToString("hh:mm:ss tt", CultureInfo.InvariantCulture);
+            var timeNow = DateTime.Now.ToString("hh:mm:ss tt", CultureInfo.InvariantCulture);
             var currentDate = DateTime.Now.ToString("yyyy-M-dd");
             var jsonSerialiser = new JavaScriptSerializer();
 
@@ -355,7 +355,7 @@ namespace Implementations
             // "MissingTransactionResult.txt".
             lock (MissingTransactionLock)
             {
-                Logger.AdhocLog(string.Format("{0}MissingTransactionResult.txt", currentDate), string.Format("{0} - {1}{2}", fullResult, json, Environment.NewLine));
+                Logger.AdhocLog(string.Format("{0}MissingTransactionResult.txt", currentDate), string.Format("{0} - {1}{2}", timeNow, json, Environment.NewLine));
             }
             
             return remoteTransResult.ExternalTransactionID;
@@ -375,12 +375,12 @@ namespace Implementations
 
         private void SendMissingTransactionLogs()
         {
-            var missingTransactionDef = GetMissingTransactionLogs("MissingTransactionResult.txt");
-            if (missingTransactionDef == null || 
-                !missingTransactionDef.Any()) return;
+            var missingTransactionLogs = GetMissingTransactionLogs("MissingTransactionResult.txt");
+            if (missingTransactionLogs == null || 
+                !missingTransactionLogs.Any()) return;
 
             var txResults = new List<string>();
-            foreach (var file in missingTransactionDef.ToList())
+            foreach (var file in missingTransactionLogs.ToList())
             {
                 try
                 {
@@ -393,7 +393,7 @@ namespace Implementations
                 catch (Exception ex)
                 {
                     MessageBus.Send(new LogMessage { Text = string.Format("Error reading 'missing transcation' file: {0}", ex) });
-                    missingTransactionDef.Remove(file);
+                    missingTransactionLogs.Remove(file);
                 }
             }
 
@@ -436,7 +436,7 @@ namespace Implementations
                             // Deletion covers every file read above; a file whose read failed is
                             // kept. Files are deleted only when the body reports success with
                             // status 201; any other response leaves them for the next attempt.
-                            foreach (var missingTransactionLog in missingTransactionDef)
+                            foreach (var missingTransactionLog in missingTransactionLogs)
                             {
                                 File.Delete(missingTransactionLog);
                             }

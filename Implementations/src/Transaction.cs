@@ -41,9 +41,6 @@ namespace Implementations
 
         public string Cashier { get; set; }
 
-        /// <summary>
-        /// FormFields is not read by any code shown.
-        /// </summary>
         public FormFields FormFields { get; set; }
 
         public string ApiVersion { get; set; }
