@@ -195,8 +195,7 @@ namespace ZalraVex.Mt30S
                 // Int32.Parse throws on a non-numeric or out-of-range port. Like a refused
                 // connection, this is logged, the client is closed and null is returned, which
                 // GetSignature treats as no signature.
-                int tcpTempPort = Int32.Parse(tcpPort);
-                client.Connect(ip, tcpTempPort);
+                client.Connect(ip, Int32.Parse(tcpPort));
                 return client.GetStream();
             }
             catch (Exception e)
@@ -297,9 +296,9 @@ namespace ZalraVex.Mt30S
         /// While TCP communication should return only one package from MT30S it's better to utilize this method to recover an incomplete MT30S response
         /// </summary>
         /// <param name="stream"></param>
-        /// <param name="attempCount"></param>
+        /// <param name="attemptCount"></param>
         /// <returns></returns>
-        private string GetResponse(NetworkStream stream, int attempCount = 0)
+        private string GetResponse(NetworkStream stream, int attemptCount = 0)
         {
             //Set timeout period for 3 seconds
             const int timeout = 3000;
@@ -350,10 +349,10 @@ namespace ZalraVex.Mt30S
                 }
                 else
                 {
-                    // attempCount counts the NAKs already sent, so the first read plus 5
+                    // attemptCount counts the NAKs already sent, so the first read plus 5
                     // NAK-triggered rereads gives up to 6 reads. After the last one the method
                     // returns empty text without sending a final NAK.
-                    if (attempCount == PaxTcpCommunicationStandards.MaxRetryAttempts)
+                    if (attemptCount == PaxTcpCommunicationStandards.MaxRetryAttempts)
                     {
                         return string.Empty;
                     }
@@ -361,7 +360,7 @@ namespace ZalraVex.Mt30S
                     // NAK asks the device to resend, and the recursive call reads that resend with
                     // a new 3000 ms window.
                     SendNak(stream);
-                    return GetResponse(stream, attempCount + 1);
+                    return GetResponse(stream, attemptCount + 1);
                 }
             }
             catch (Exception e)
