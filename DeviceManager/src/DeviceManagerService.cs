@@ -189,7 +189,7 @@ namespace DeviceManager
             {
                 ExtData extData = ExtData.ParseExtData(response.ExtData);
 
-                var dup = bool.Parse(response.ResultTxt.Equals("DUP TRANSACTION") ? "true" : "false");
+                var dup = response.ResultTxt.Equals("DUP TRANSACTION");
 
                 ResultsFields results = new ResultsFields(Ei)
                 {
@@ -588,11 +588,11 @@ namespace DeviceManager
                 try
                 {
                     string output = "";
-                    var p = new System.Net.NetworkInformation.Ping();
-                    var reply = p.Send(ipAddress);
+                    var ping = new System.Net.NetworkInformation.Ping();
+                    var reply = ping.Send(ipAddress);
                     output = $"Pinging: {ipAddress}  Reply:{reply?.Status}";
                     string secondIpAddress = "google.com";
-                    reply = p.Send(secondIpAddress);
+                    reply = ping.Send(secondIpAddress);
                     output = $"{output}  Pinging: {secondIpAddress}  Reply:{reply?.Status}";
 
                     MessageBus.Send(new LogMessage()
@@ -614,12 +614,12 @@ namespace DeviceManager
                         return;
                     }
 
-                    var output1 = process.StandardOutput.ReadToEnd();
+                    var arpOutput = process.StandardOutput.ReadToEnd();
                     process.Close();
 
                     if (!fullArp)
                     {
-                        var subStringItem = output1.Substring(output1.IndexOf("Type"));
+                        var subStringItem = arpOutput.Substring(arpOutput.IndexOf("Type"));
                         MessageBus.Send(new LogMessage()
                         {
                             Text = $"CMD arp -a results: {subStringItem.Substring(subStringItem.IndexOf(ipAddress), subStringItem.IndexOf("\n", subStringItem.IndexOf(ipAddress)) - subStringItem.IndexOf(ipAddress))}",
@@ -629,7 +629,7 @@ namespace DeviceManager
                     {
                         MessageBus.Send(new LogMessage()
                         {
-                            Text = $"Full arp -a results: {output1}",
+                            Text = $"Full arp -a results: {arpOutput}",
                         });
                     }
                 }
@@ -717,10 +717,10 @@ namespace DeviceManager
             if (!File.Exists(_lastHeartbeatLogPath))
             {
                 File.Create(_lastHeartbeatLogPath).Close();
-                DirectoryInfo FileInfo = new DirectoryInfo(_lastHeartbeatLogPath);
-                DirectorySecurity Security = FileInfo.GetAccessControl();
-                Security.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), FileSystemRights.Modify, InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.NoPropagateInherit, AccessControlType.Allow));
-                FileInfo.SetAccessControl(Security);
+                DirectoryInfo heartbeatLog = new DirectoryInfo(_lastHeartbeatLogPath);
+                DirectorySecurity security = heartbeatLog.GetAccessControl();
+                security.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), FileSystemRights.Modify, InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.NoPropagateInherit, AccessControlType.Allow));
+                heartbeatLog.SetAccessControl(security);
             }
 
             using (var fileStream = new  FileStream(_lastHeartbeatLogPath, FileMode.Open, FileAccess.Write, FileShare.ReadWrite))
@@ -757,8 +757,8 @@ namespace DeviceManager
                 try
                 {
                     var serializer = new JavaScriptSerializer();
-                    string jsonEvent = serializer.Serialize(Configuration);
-                    File.WriteAllText(ConfigurationManager.Globals.DefaultConfigurationFile, jsonEvent);
+                    string configurationJson = serializer.Serialize(Configuration);
+                    File.WriteAllText(ConfigurationManager.Globals.DefaultConfigurationFile, configurationJson);
                 }
                 catch (Exception ex)
                 {
@@ -947,7 +947,7 @@ namespace DeviceManager
         {
             FileStream fileStream = new FileStream(SignalRLogPath, FileMode.OpenOrCreate);
             fileStream.Position = fileStream.Length;
-            StreamWriter streamWriter = new StreamWriter(fileStream) { AutoFlush = true }; ;
+            StreamWriter streamWriter = new StreamWriter(fileStream) { AutoFlush = true };
             _connection.TraceLevel = TraceLevels.All;
             _connection.TraceWriter = streamWriter;
             _logMonitorTimer = new Timer(ManageConnectionLogs, null, 0, 60000);
@@ -962,7 +962,7 @@ namespace DeviceManager
                 _logFileManager.RollLogFile();
                 FileStream fileStream = new FileStream(SignalRLogPath, FileMode.OpenOrCreate);
                 fileStream.Position = fileStream.Length;
-                StreamWriter streamWriter = new StreamWriter(fileStream) { AutoFlush = true }; ;
+                StreamWriter streamWriter = new StreamWriter(fileStream) { AutoFlush = true };
                 _connection.TraceWriter = streamWriter;
                 _connection.TraceLevel = TraceLevels.All;
             }
@@ -1267,7 +1267,7 @@ namespace DeviceManager
         {
             LogDeviceTransactionData(trans);
             ServiceLayer service = new ServiceLayer();
-            service.TestMode = trans.IsTestMode; ;
+            service.TestMode = trans.IsTestMode;
             try
             {
                 XmlDocument xml = new XmlDocument();
@@ -1313,7 +1313,7 @@ namespace DeviceManager
                 remoteDevice.Online();
                 bool displayResult = remoteDevice.DisplayText(trans.DisplayText);
 
-                ResultsFields errorResults = new ResultsFields(Ei)
+                ResultsFields results = new ResultsFields(Ei)
                 {
                     ResultStatus = displayResult,
                     TransactionType = "DisplayText",
@@ -1321,14 +1321,14 @@ namespace DeviceManager
                     ResultMessage = Ei.ResultsFields.ResultMessage
                 };
 
-                service.LogToTsl(errorResults, remoteDevice.DeviceId, string.Empty, remoteDevice.DeviceName, transactionId, uniqueTransId, Ei.TransFields, DateTime.UtcNow, string.Empty, GetComputerId(LocationId), false);
+                service.LogToTsl(results, remoteDevice.DeviceId, string.Empty, remoteDevice.DeviceName, transactionId, uniqueTransId, Ei.TransFields, DateTime.UtcNow, string.Empty, GetComputerId(LocationId), false);
 
 
                 var displayResponse = new RemoteTransactionRequest()
                 {
                     Action = "Result",
                     Success = displayResult,
-                    ResultFields = errorResults
+                    ResultFields = results
                 };
                 _hub.Invoke("Send", trans.From, JsonConvert.SerializeObject(displayResponse));
             }
@@ -1451,7 +1451,7 @@ namespace DeviceManager
                 var device = Configuration?.Devices.FirstOrDefault(d => d.DeviceName.Equals(trans.DeviceName)) ?? Configuration?.Devices.FirstOrDefault(d => d.IsDefault);
                 if (transactionId == Guid.Empty)
                 {
-                    ServiceLayer service = new ServiceLayer { TestMode = trans.IsTestMode}; ;
+                    ServiceLayer service = new ServiceLayer { TestMode = trans.IsTestMode};
                     var response = service.InitiateRemoteTransaction(trans, LocationId, device.DeviceName);
                     transactionId = response.Result.TransactionId;
                     uniqueTransId = response.Result.UniqueTransId;
@@ -1611,13 +1611,13 @@ namespace DeviceManager
 
             foreach (var networkInterface in System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces())
             {
-                var ipAddress = networkInterface.GetIPProperties();
-                foreach (var ipInfo in ipAddress.UnicastAddresses)
+                var ipProperties = networkInterface.GetIPProperties();
+                foreach (var ipInfo in ipProperties.UnicastAddresses)
                 {
                     Log.Log($"----ENVIRONMENT: Network Interface {networkInterface.Name}");
                     Log.Log($"----ENVIRONMENT: IP Address = {ipInfo.Address}");
                     Log.Log($"----ENVIRONMENT: Subnet Mask = {ipInfo.IPv4Mask}");
-                    foreach (var item in ipAddress.DnsAddresses)
+                    foreach (var item in ipProperties.DnsAddresses)
                     {
                         Log.Log($"----ENVIRONMENT: DNS Server = {item}");
                     }
@@ -1683,7 +1683,7 @@ namespace DeviceManager
         {
             _connection.StateChanged -= StateChanged;
             _connection.Error -= ConnectionError;
-            int random = new Random(Convert.ToInt32(DateTime.Now.TimeOfDay.Milliseconds)).Next(MinSeconds, MaxSeconds) * 1000;
+            int random = new Random(DateTime.Now.TimeOfDay.Milliseconds).Next(MinSeconds, MaxSeconds) * 1000;
             Log.Log($"Connection failed, waiting {random/1000} seconds before trying again");
             Thread.Sleep(random);
             await Start();
